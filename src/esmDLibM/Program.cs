@@ -9,6 +9,8 @@ using System.Diagnostics;
 using selmcrmi;
 using selmcrmi.FilteringConfig;
 using selmcrmi.DatabaseMaintenance;
+using DbConnections = selmcrmi.DbConnections;
+using ImportExportSettings = selmcrmi.ImportExportSettings;
 using DLib.v2;
 using CmdLineCommon;
 

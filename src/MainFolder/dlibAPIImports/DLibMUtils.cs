@@ -1,5 +1,4 @@
 using System;
-using DLib;
 
 using selmcrmi;
 using CmdLineCommon;
@@ -14,9 +13,12 @@ using System.Collections.Generic;
 using MSSqlConnector;
 using DLib.v2;
 using DLib.v2.Filter;
+using FilteringConfig = selmcrmi.FilteringConfig;
 
 namespace DLibM
 {
+    using GFILog = DLib.Common.Logging.GFILog;
+
     public static class DLibMUtils
     {
         static ProgressInfo progressInfo = new ProgressInfo();

@@ -5,6 +5,7 @@ using DLib.v2.Filter;
 using MSSqlConnector;
 using selmcrmi;
 using selmcrmi.DbConnections;
+using FilteringConfig = selmcrmi.FilteringConfig;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -283,7 +284,7 @@ namespace DLibM
             // encryption must be ok before connecting to dlib server!
             LANDETROLog.LogInfo("Checking encryption.");
             DbConnInfo descriptor = DbConnsMgr.MainFileStorage;
-            if (DBMgr.IsDbEncrypted(descriptor.Path, descriptor.DbName))
+            if (DBUtils.IsDbEncrypted(descriptor.Path, descriptor.DbName))
             {
                 if (!cmdParams.HasParameter("sourceEncPass"))
                 {
@@ -292,7 +293,7 @@ namespace DLibM
                     return false;
                 }
 
-                if (!DBMgr.IsPasswordOK(descriptor.Path, descriptor.DbName, cmdParams.FetchParamValue("sourceEncPass")))
+                if (!DBUtils.IsPasswordOK(descriptor.Path, descriptor.DbName, cmdParams.FetchParamValue("sourceEncPass")))
                 {
                     Console.WriteLine("Encryption is enabled, but sourceEncPass is incorrect!");
                     LANDETROLog.LogError("Encryption is enabled, but sourceEncPass is incorrect!");

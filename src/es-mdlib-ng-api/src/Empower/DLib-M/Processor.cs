@@ -23,7 +23,6 @@ using selmcrmi.ImportExportSettings;
 using selmcrmi.FilteringConfig;
 using System.Linq;
 using System.Diagnostics;
-using selmcrmi.EventLogsManager;
 using selmcrmi.DbConnections;
 using DLibConnector;
 using DataRow = DLib.v2.DataRow;
