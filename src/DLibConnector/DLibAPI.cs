@@ -61,17 +61,29 @@ namespace DLibConnector
 
         public static List<DColInfo> GetListDColInfo(List<string> columns)
         {
-            throw new NotImplementedException("issue 10");
+            return GetMainDBaseTable("events").Info.Columns.FindAll(c => columns.Contains(c.Name));
         }
 
         public static bool ShouldRotateMainDBase()
         {
-            throw new NotImplementedException("issue 11");
+            DbConnInfo main = DbConnsMgr.MainFileStorage;
+            DirectoryInfo folder = new DirectoryInfo(Path.Combine(main.Path, main.DbName));
+            if (main.RotateSizeMB <= 0 || !folder.Exists)
+            {
+                return false;
+            }
+            long size = 0;
+            foreach (FileInfo file in folder.GetFiles("*", SearchOption.AllDirectories))
+            {
+                size += file.Length;
+            }
+            return size > main.RotateSizeMB * 1024L * 1024L;
         }
 
         public static void RotateMainDBase()
         {
-            throw new NotImplementedException("issue 11");
+            DbConnInfo main = DbConnsMgr.MainFileStorage;
+            RenameDBase(main.Path, main.DbName, main.DbName + "_" + DateTime.Now.ToString("yyyyMMddHHmmss"));
         }
 
         private static string Key(string path, string name)

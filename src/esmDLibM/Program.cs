@@ -226,7 +226,7 @@ namespace DLibM
 			firstLine.FieldType = FieldType.TYPE_STRING;
 			firstLine.IntervalValue = TimeInterval.NEUTRAL;
 			firstLine.ListValue = null;
-			firstLine.StringValue = filter_value;
+			firstLine.StringValue = filter_value.Split(' ')[0];
 			firstLine = new FilterLine(firstLine);
 			return firstLine;
 		}
@@ -271,7 +271,7 @@ namespace DLibM
 			firstLine.FieldType = FieldType.TYPE_NUMBER;
 			firstLine.IntervalValue = TimeInterval.NEUTRAL;
 			firstLine.ListValue = null;
-			switch (filter_value)
+			switch (char.ToUpper(filter_value[0]) + filter_value.Substring(1))
 			{
 				case "Unclassified":
 					firstLine.StringValue = "0";
@@ -383,7 +383,7 @@ namespace DLibM
 				string fileData = string.Empty;
 
 				string filePath = p.FetchParamValue("pathToEncodedFile");
-				filePath = Config.DataFolder_Operational + "\\" + filePath;
+				filePath = Path.Combine(Config.DataFolder_Operational, filePath);
 
 				if (File.Exists(filePath))
 				{
@@ -797,9 +797,9 @@ namespace DLibM
 						}
 					}
 
-					if (p.HasParameter("logType"))
+					if (p.HasParameter("logTypes"))
 					{
-						logTypeStr = p.FetchParamValue("logType");
+						logTypeStr = p.FetchParamValue("logTypes");
 						if (!string.IsNullOrEmpty(logTypeStr))
 						{
 							string[] logTypes = logTypeStr.Split(',');
@@ -886,7 +886,7 @@ namespace DLibM
 
 					ImportExportSettings.ImpExpJob job = new ImportExportSettings.ImpExpJob();
 
-					job.JobType = ImportExportSettings.JobType.ExportedDbFile;
+					job.JobType = ImportExportSettings.JobType.Import;
 
 					if (p.HasParameter("path"))
 					{
@@ -915,9 +915,9 @@ namespace DLibM
 						if (!string.IsNullOrEmpty(job.Password2))
 							job.DecryptAnonymizedData = true;
 					}
-					if (p.HasParameter("logType"))
+					if (p.HasParameter("logTypes"))
 					{
-						logTypeStr = p.FetchParamValue("logType");
+						logTypeStr = p.FetchParamValue("logTypes");
 						if (!string.IsNullOrEmpty(logTypeStr))
 						{
 							string[] logTypes = logTypeStr.Split(',');
@@ -971,7 +971,7 @@ namespace DLibM
 						}
 						else
 						{
-							path = path + "\\" + dbName2;
+							path = Path.Combine(path, dbName2);
 						}
 
 						if (!Directory.Exists(Path.GetDirectoryName(path)))
@@ -1012,9 +1012,9 @@ namespace DLibM
 						}
 					}
 
-					if (p.HasParameter("destinationEncPass"))
+					if (p.HasParameter("destinationEncPass") || p.HasParameter("password"))
 					{
-						destEncPass = p.FetchParamValue("destinationEncPass");
+						destEncPass = p.FetchParamValue(p.HasParameter("password") ? "password" : "destinationEncPass");
 					}
 
 					if (p.HasParameter("anonpass1"))

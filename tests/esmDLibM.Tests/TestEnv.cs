@@ -2,9 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Text;
+using System.Xml.Serialization;
 using DLib.Common;
 using DLib.v2;
 using DLibConnector;
+using selmcrmi.FilteringConfig;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -99,6 +102,21 @@ namespace esmDLibM.Tests
             }
             db.ShutDown();
             return values;
+        }
+
+        /// <summary>
+        /// A /filter: parameter value: Base64 of the XML of the filter lines
+        /// </summary>
+        public static string EncodeFilter(params FilterLine[] lines)
+        {
+            StringWriter xml = new StringWriter();
+            new XmlSerializer(typeof(List<FilterLine>)).Serialize(xml, new List<FilterLine>(lines));
+            return "/filter:" + Convert.ToBase64String(Encoding.UTF8.GetBytes(xml.ToString()));
+        }
+
+        public static FilterLine Line(string field, FieldType type, FieldOperator op, string value, LineLinkOperator link = LineLinkOperator.AND)
+        {
+            return new FilterLine { FieldName = field, FieldType = type, FieldOperator = op, StringValue = value, LineLinkOperator = link };
         }
 
         public void Dispose()

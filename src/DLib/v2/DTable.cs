@@ -251,7 +251,7 @@ namespace DLib.v2
         {
             Info = DTableInfo.Load(Name, SchemaFile);
             m_rows.Clear();
-            using (Stream index = DBase.OpenFile(IndexFile, false))
+            using (Stream index = File.Exists(IndexFile) ? DBase.OpenFile(IndexFile, false) : new MemoryStream())
             using (Stream data = DBase.OpenFile(DataFile, false))
             {
                 BinaryReader indexReader = new BinaryReader(index);

@@ -1,4 +1,6 @@
 using System;
+using System.IO;
+using System.Xml.Serialization;
 
 namespace selmcrmi.DatabaseMaintenance
 {
@@ -9,17 +11,29 @@ namespace selmcrmi.DatabaseMaintenance
     {
         public static bool HasStatus(Guid jobId)
         {
-            throw new NotImplementedException("issue 11");
+            return File.Exists(StatusFile(jobId));
         }
 
         public static JobStatus LoadJobStatus(Guid jobId)
         {
-            throw new NotImplementedException("issue 11");
+            using (FileStream stream = File.OpenRead(StatusFile(jobId)))
+            {
+                return (JobStatus)new XmlSerializer(typeof(JobStatus)).Deserialize(stream);
+            }
         }
 
         public static void SaveJobStatus(Guid jobId, JobStatus status)
         {
-            throw new NotImplementedException("issue 11");
+            Directory.CreateDirectory(Path.Combine(Config.DataFolder, "Maintenance"));
+            using (FileStream stream = File.Create(StatusFile(jobId)))
+            {
+                new XmlSerializer(typeof(JobStatus)).Serialize(stream, status);
+            }
+        }
+
+        private static string StatusFile(Guid jobId)
+        {
+            return Path.Combine(Config.DataFolder, "Maintenance", jobId + ".xml");
         }
     }
 }
