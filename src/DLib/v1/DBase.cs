@@ -1,39 +1,32 @@
-using System;
+using System.IO;
 
 namespace DLib
 {
     /// <summary>
-    /// A DLib v1 database (read only)
+    /// A DLib v1 database (read only): the folder &lt;path&gt;/&lt;name&gt; with one &lt;table&gt;.tbl file per table
     /// </summary>
     public class DBase
     {
-        public DTable GetTable(string name) { throw new NotImplementedException("issue 6"); }
-        public void ShutDown() { throw new NotImplementedException("issue 6"); }
-    }
+        private string m_folder;
 
-    public class DTableSchema
-    {
-        public short GetColNoByName(string name) { throw new NotImplementedException("issue 6"); }
-        public string GetColumnName(ushort colNo) { throw new NotImplementedException("issue 6"); }
-    }
+        public DBase(string path, string name)
+        {
+            m_folder = Path.Combine(path, name);
+        }
 
-    public class DTable
-    {
-        public DTableSchema Info { get { throw new NotImplementedException("issue 6"); } }
-        public long RowCount { get { throw new NotImplementedException("issue 6"); } }
-        public System.Collections.Generic.List<DRow> GetRows(long start, long end) { throw new NotImplementedException("issue 6"); }
-        public System.Collections.Generic.List<long> GetRowIds(long start, long end) { throw new NotImplementedException("issue 6"); }
-        public System.Collections.Generic.List<PseudoRow> GetPseudoRowsByIds(System.Collections.Generic.List<long> ids) { throw new NotImplementedException("issue 6"); }
-        public System.Collections.Generic.List<DRow> GetRows(System.Collections.Generic.List<PseudoRow> rows) { throw new NotImplementedException("issue 6"); }
-    }
+        /// <summary>
+        /// Reads a table; a table with no file is empty
+        /// </summary>
+        public DTable GetTable(string name)
+        {
+            return new DTable(Path.Combine(m_folder, name + ".tbl"));
+        }
 
-    public class DRow
-    {
-        public System.Collections.Generic.List<byte[]> Values { get; } = new System.Collections.Generic.List<byte[]>();
-        public System.Collections.Generic.Dictionary<short, byte[]> DynValues { get; } = new System.Collections.Generic.Dictionary<short, byte[]>();
-    }
-
-    public class PseudoRow
-    {
+        /// <summary>
+        /// Nothing stays open: each table is read whole by GetTable
+        /// </summary>
+        public void ShutDown()
+        {
+        }
     }
 }

@@ -10,21 +10,175 @@ namespace selmcrmi.DataStructure
     /// </summary>
     public static class FieldMappings
     {
+        /// <summary>
+        /// The names of the system tags (%@NN@value~NN~%), in the order they come
+        /// </summary>
         public class SysTags : ArrayList
         {
+            public SysTags()
+            {
+                Add("computer");
+                Add("user sid");
+            }
         }
 
-        public static Dictionary<string, string> NameMapper() { return new Dictionary<string, string>(); }
-        public static Dictionary<string, string> ImportOpNameMapper() { return new Dictionary<string, string>(); }
-        public static Dictionary<string, string> HashToNameMapper() { return new Dictionary<string, string>(); }
+        /// <summary>
+        /// Older column names to DLib v2 column names
+        /// </summary>
+        public static Dictionary<string, string> NameMapper()
+        {
+            return new Dictionary<string, string>
+            {
+                // DLib v1 tables: their columns carry the DLib v2 names
+                { "date", "date" },
+                { "time", "time" },
+                { "log name", "log name" },
+                { "monitored machine", "monitored machine" },
+                { "computer", "computer" },
+                { "source device", "source device" },
+                { "event id", "event id" },
+                { "description id", "description id" },
+                { "os version", "os version" },
+                { "importance", "importance" },
+                { "in work hours", "in work hours" },
+                { "isadmin", "isadmin" },
+                { "user sid", "user sid" },
+                { "action", "action" },
+                { "severity", "severity" },
+                { "facility", "facility" },
+                { "snmp version", "snmp version" },
+                { "trap data", "trap data" },
+                { "session id", "session id" },
+                { "entry id", "entry id" },
+                { "statement id", "statement id" },
+                { "return code", "return code" },
+                { "session cpu", "session cpu" },
+                { "proxy session id", "proxy session id" },
+                { "instance number", "instance number" },
+                { "scn", "scn" },
+                { "dbid", "dbid" },
+                { "logoff lread", "logoff lread" },
+                { "logoff pread", "logoff pread" },
+                { "logoff lwrite", "logoff lwrite" },
+                { "duration", "duration" },
+                { "database id", "database id" },
+                { "transaction id", "transaction id" },
+            };
+        }
+
+        /// <summary>
+        /// Names of the import operations to DLib v2 column names
+        /// </summary>
+        public static Dictionary<string, string> ImportOpNameMapper()
+        {
+            return new Dictionary<string, string>
+            {
+                // DLib v1 sql table: the column whose name maps to "computer" is set by its own name here
+                { "computer", "computer" },
+            };
+        }
+
+        /// <summary>
+        /// Hashes of the extended tags (%@hash@value~hash~%) to DLib v2 column names
+        /// </summary>
+        public static Dictionary<string, string> HashToNameMapper()
+        {
+            return new Dictionary<string, string>
+            {
+                { "20", "object name" },
+                { "21", "session id" },             // the logon id, hex ("0x3e7"), see TagConflictMapper
+            };
+        }
+
         public static Dictionary<string, string> W3CToNameMapper(SqlConnection connection) { throw new NotImplementedException("issue 9"); }
-        public static Dictionary<string, TypeCode> TagConflictMapper() { return new Dictionary<string, TypeCode>(); }
-        public static Dictionary<string, string> SqlExtTagMapper() { return new Dictionary<string, string>(); }
-        public static List<string> IgnoredColumnsMapper() { return new List<string>(); }
-        public static List<string> EvtFieldsAnonymized() { return new List<string>(); }
-        public static List<string> OracleFieldsAnonymized() { return new List<string>(); }
-        public static List<string> SqlFieldsAnonymized() { return new List<string>(); }
-        public static List<int> SysIndexesAnonymized() { return new List<int>(); }
-        public static string SanitizeFieldName(string name) { throw new NotImplementedException("issue 6"); }
+
+        /// <summary>
+        /// Columns that a tag's text value must be parsed into, by their type
+        /// </summary>
+        public static Dictionary<string, TypeCode> TagConflictMapper()
+        {
+            return new Dictionary<string, TypeCode>
+            {
+                { "session id", TypeCode.Int64 },
+            };
+        }
+
+        /// <summary>
+        /// Hashes of the SQL Server audit extended tags to DLib v2 column names
+        /// </summary>
+        public static Dictionary<string, string> SqlExtTagMapper()
+        {
+            return new Dictionary<string, string>
+            {
+                { "30", "database name" },
+                { "31", "statement" },
+            };
+        }
+
+        /// <summary>
+        /// Older columns (lower case) that are not moved
+        /// </summary>
+        public static List<string> IgnoredColumnsMapper()
+        {
+            return new List<string>
+            {
+            };
+        }
+
+        /// <summary>
+        /// Windows events columns (DLib v2 names) that are kept anonymized
+        /// </summary>
+        public static List<string> EvtFieldsAnonymized()
+        {
+            return new List<string>
+            {
+                "user sid",
+                "source device",
+            };
+        }
+
+        /// <summary>
+        /// Oracle audit columns (DLib v2 names) that are kept anonymized
+        /// </summary>
+        public static List<string> OracleFieldsAnonymized()
+        {
+            return new List<string>
+            {
+                "user sid",
+                "source device",
+            };
+        }
+
+        /// <summary>
+        /// SQL Server audit columns (DLib v2 names) that are kept anonymized
+        /// </summary>
+        public static List<string> SqlFieldsAnonymized()
+        {
+            return new List<string>
+            {
+                "user sid",
+                "source device",
+            };
+        }
+
+        /// <summary>
+        /// Positions of the anonymized system tags (see SysTags)
+        /// </summary>
+        public static List<int> SysIndexesAnonymized()
+        {
+            return new List<int>
+            {
+                0,
+                1,
+            };
+        }
+
+        /// <summary>
+        /// A tag or field name as a DLib v2 column name: trimmed, lower case
+        /// </summary>
+        public static string SanitizeFieldName(string name)
+        {
+            return name.Trim().ToLowerInvariant();
+        }
     }
 }
