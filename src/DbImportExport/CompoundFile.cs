@@ -1,34 +1,40 @@
-using System;
-using System.Collections.Generic;
+using System.IO;
+using System.Text;
 
 namespace DbImportExport
 {
-    public interface ICompoundFile
+    /// <summary>
+    /// A compound file read from a stream: blocks, then the footer (Int32 count, each block: string name,
+    /// Int64 offset, Int32 length), then the footer's Int64 offset as the last 8 bytes
+    /// </summary>
+    public class CompoundFile : ICompoundFile
     {
-        CFFooter Footer { get; }
-        CFDataBlock ReadDataBlock(int index);
-        void CloseFile();
-    }
+        private readonly BinaryReader m_reader;
 
-    public class CFFooter
-    {
-        public List<CFDataBlockInfo> BlocksInfos { get; } = new List<CFDataBlockInfo>();
-    }
+        public CompoundFile(Stream stream)
+        {
+            m_reader = new BinaryReader(stream, Encoding.UTF8);
+            Footer = new CFFooter();
 
-    public class CFDataBlockInfo
-    {
-        public string Name { get; set; }
-    }
+            stream.Seek(-8, SeekOrigin.End);
+            stream.Seek(m_reader.ReadInt64(), SeekOrigin.Begin);
+            int count = m_reader.ReadInt32();
+            for (int i = 0; i < count; i++)
+                Footer.BlocksInfos.Add(new CFDataBlockInfo { Name = m_reader.ReadString(), Offset = m_reader.ReadInt64(), Length = m_reader.ReadInt32() });
+        }
 
-    public class CFDataBlock
-    {
-        public byte[] Data { get; set; }
-    }
+        public CFFooter Footer { get; private set; }
 
-    public static class CFUtils
-    {
-        public enum CFAccessMode { READ_ONLY }
+        public CFDataBlock ReadDataBlock(int index)
+        {
+            CFDataBlockInfo info = Footer.BlocksInfos[index];
+            m_reader.BaseStream.Seek(info.Offset, SeekOrigin.Begin);
+            return new CFDataBlock { Data = m_reader.ReadBytes(info.Length) };
+        }
 
-        public static ICompoundFile OpenFile(string path, CFAccessMode mode, string password) { throw new NotImplementedException("issue 7"); }
+        public void CloseFile()
+        {
+            m_reader.Dispose();
+        }
     }
 }

@@ -63,6 +63,33 @@ namespace selmcrmi.DataStructure
                 { "duration", "duration" },
                 { "database id", "database id" },
                 { "transaction id", "transaction id" },
+                // Legacy export files (.exp): the lower-case legacy columns of their blocks
+                { "monitored_machine", "monitored machine" },
+                { "source_device", "source device" },
+                { "event_id", "event id" },
+                { "description_id", "description id" },
+                { "os_version", "os version" },
+                { "in_work_hours", "in work hours" },
+                { "user_sid", "user sid" },
+                { "snmp_version", "snmp version" },
+                { "trap_data", "trap data" },
+                { "message", "message" },
+                { "session_id", "session id" },
+                { "entry_id", "entry id" },
+                { "statement_id", "statement id" },
+                { "return_code", "return code" },
+                { "session_cpu", "session cpu" },
+                { "proxy_session_id", "proxy session id" },
+                { "instance_number", "instance number" },
+                { "logoff_lread", "logoff lread" },
+                { "logoff_pread", "logoff pread" },
+                { "logoff_lwrite", "logoff lwrite" },
+                { "database_id", "database id" },
+                { "transaction_id", "transaction id" },
+                // W3C entries get these from their file (see Processor.ImportW3CelfEntriesFromFile)
+                { "version", "version" },
+                { "software", "software" },
+                { "file name", "file name" },
             };
         }
 
@@ -126,7 +153,7 @@ namespace selmcrmi.DataStructure
         }
 
         /// <summary>
-        /// Windows events columns (DLib v2 names) that are kept anonymized
+        /// Windows events columns (DLib v2 names, and the lower-case legacy names of the .exp blocks) that are kept anonymized
         /// </summary>
         public static List<string> EvtFieldsAnonymized()
         {
@@ -134,11 +161,13 @@ namespace selmcrmi.DataStructure
             {
                 "user sid",
                 "source device",
+                "user_sid",
+                "source_device",
             };
         }
 
         /// <summary>
-        /// Oracle audit columns (DLib v2 names) that are kept anonymized
+        /// Oracle audit columns (DLib v2 names, and the lower-case legacy names of the .exp blocks) that are kept anonymized
         /// </summary>
         public static List<string> OracleFieldsAnonymized()
         {
@@ -146,11 +175,13 @@ namespace selmcrmi.DataStructure
             {
                 "user sid",
                 "source device",
+                "user_sid",
+                "source_device",
             };
         }
 
         /// <summary>
-        /// SQL Server audit columns (DLib v2 names) that are kept anonymized
+        /// SQL Server audit columns (DLib v2 names, and the lower-case legacy names of the .exp blocks) that are kept anonymized
         /// </summary>
         public static List<string> SqlFieldsAnonymized()
         {
@@ -158,6 +189,8 @@ namespace selmcrmi.DataStructure
             {
                 "user sid",
                 "source device",
+                "user_sid",
+                "source_device",
             };
         }
 

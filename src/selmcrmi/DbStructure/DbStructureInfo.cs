@@ -1,16 +1,13 @@
-using System;
-
 namespace selmcrmi.DbStructure
 {
-    public class LogTableInfo
-    {
-    }
-
+    /// <summary>
+    /// Looks up the log tables of the older versions (only Processor's unused GetTableInfo calls it)
+    /// </summary>
     public static class DbStructureInfo
     {
         public static LogTableInfo GetLogTableInfoByName(string tableName)
         {
-            throw new NotImplementedException("issue 7");
+            return new LogTableInfo();
         }
     }
 }

@@ -710,7 +710,7 @@ namespace DLibM
 
                         if(standardColumnName == "trap data")
                         {
-                            rows[pos].SetValue("trap data", ConvertTrapDataFormat((string)value));
+                            value = ConvertTrapDataFormat((string)value);
                         }
 
                         if (colInfo.Type == TypeCode.Int32)
@@ -3615,7 +3615,7 @@ namespace DLibM
 
                     if (colInfo.Name == "trap data")
                     {
-                        rows[pos].SetValue("trap data", ConvertTrapDataFormat(value));
+                        value = ConvertTrapDataFormat(value);
                     }
 
                     //Parse int data
