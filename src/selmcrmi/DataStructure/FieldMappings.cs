@@ -23,11 +23,12 @@ namespace selmcrmi.DataStructure
         }
 
         /// <summary>
-        /// Older column names to DLib v2 column names
+        /// Older column names to DLib v2 column names; case-insensitive: the legacy SQL database has the
+        /// upper-case forms of the legacy names (EVENT_ID for event_id)
         /// </summary>
         public static Dictionary<string, string> NameMapper()
         {
-            return new Dictionary<string, string>
+            return new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
             {
                 // DLib v1 tables: their columns carry the DLib v2 names
                 { "date", "date" },
@@ -90,6 +91,8 @@ namespace selmcrmi.DataStructure
                 { "version", "version" },
                 { "software", "software" },
                 { "file name", "file name" },
+                // Legacy SQL w3celf_entries: the id of its file, which brings the file's version, software and name
+                { "w3celf_id", "w3celf id" },
             };
         }
 
@@ -117,7 +120,34 @@ namespace selmcrmi.DataStructure
             };
         }
 
-        public static Dictionary<string, string> W3CToNameMapper(SqlConnection connection) { throw new NotImplementedException("issue 9"); }
+        /// <summary>
+        /// Ids of the legacy database's W3C extra fields (%id@value~id~) to DLib v2 column names
+        /// </summary>
+        public static Dictionary<string, string> W3CToNameMapper(SqlConnection connection)
+        {
+            var map = new Dictionary<string, string>();
+            try
+            {
+                connection.Open();
+                using (SqlDataReader reader = new SqlCommand("SELECT FIELD_ID, FIELD_NAME FROM w3celf_extra_fields", connection).ExecuteReader())
+                {
+                    while (reader.Read())
+                    {
+                        string name = reader["FIELD_NAME"].ToString();
+                        map[reader["FIELD_ID"].ToString()] = name == "computer" ? "source device" : name == "event-id" ? "event id" : name;
+                    }
+                }
+            }
+            catch (Exception e)
+            {
+                DLib.Common.Logging.GFILog.LogException(e);
+            }
+            finally
+            {
+                connection.Close();
+            }
+            return map;
+        }
 
         /// <summary>
         /// Columns that a tag's text value must be parsed into, by their type

@@ -214,7 +214,7 @@ namespace DLibM
             {
                 GFILog.GFILog.LogException(e);
                 Console.WriteLine("\nOne or more of the provided parameters are incorrect. Check the parameters again and resubmit. \n\nError details:{0}", e.Message);
-                return;
+                throw;
             }
 
             m_connection.Close();
@@ -1338,6 +1338,7 @@ namespace DLibM
 
                             ProccessStandardColumns(ref temp, ref reader, pos, coll, table);
                             ProcessExtTags(ref reader, i, ref temp, "dns_events");
+                            ProcessSysTags(ref reader, i, ref temp);
 
                             if (i % m_maxrecords == 0)
                             {
@@ -1638,7 +1639,7 @@ namespace DLibM
 
                             if(DateTime.TryParse(actionString, out DateTime tempDate))
                             {
-                                temp[pos].SetValue("date", ByteConverter.ToByteArray(tempDate));
+                                temp[pos].SetValue("date", ByteConverter.ToByteArray(tempDate.Date));
                                 var tempTime = new DateTime(1980, 1, 1, tempDate.Hour, tempDate.Minute, tempDate.Second);
                                 temp[pos].SetValue("time", ByteConverter.ToByteArray(tempTime));
                             }
