@@ -1,13 +1,11 @@
 using System;
 using System.IO;
-using System.Security.Cryptography;
-using System.Text;
 using DLib.Common;
 
 namespace esmDLibM.Tests
 {
     /// <summary>
-    /// Writes DLib v1 tables (DESIGN §5) and anonymized values, as the product's older version left them
+    /// Writes DLib v1 tables (DESIGN §5), as the product's older version left them
     /// </summary>
     public static class DLib1Writer
     {
@@ -37,22 +35,6 @@ namespace esmDLibM.Tests
                     }
                     writer.Write(0);
                 }
-            }
-        }
-
-        /// <summary>
-        /// An anonymized value: Base64 of a 16-byte IV and the AES-256-CBC cipher text, key SHA-256 of the passwords
-        /// </summary>
-        public static string Anon(string text, string passwords)
-        {
-            using (Aes aes = Aes.Create())
-            {
-                aes.Key = SHA256.HashData(Encoding.UTF8.GetBytes(passwords));
-                byte[] cipher = aes.EncryptCbc(Encoding.UTF8.GetBytes(text), aes.IV);
-                byte[] data = new byte[16 + cipher.Length];
-                aes.IV.CopyTo(data, 0);
-                cipher.CopyTo(data, 16);
-                return Convert.ToBase64String(data);
             }
         }
 

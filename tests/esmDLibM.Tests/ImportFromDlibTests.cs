@@ -87,7 +87,7 @@ namespace esmDLibM.Tests
 
         private static string Anon(string text)
         {
-            return DLib1Writer.Anon(text, "p1p2");
+            return ExpWriter.Anonymize(text, "p1p2");
         }
 
         private static List<string> Column(TestEnv env, string column)

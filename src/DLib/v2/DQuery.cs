@@ -13,13 +13,9 @@ namespace DLib.v2
         {
             Table = table;
             Filter = filter;
-            Policy = policy;
-            Mode = mode;
         }
 
         public DTable Table { get; private set; }
         public List<FilterLine> Filter { get; private set; }
-        public EvaluationPolicy Policy { get; private set; }
-        public QueryCompileMode Mode { get; private set; }
     }
 }
