@@ -47,6 +47,27 @@ namespace esmDLibM.Tests
         }
 
         [Fact]
+        public void ImportsAnExportWithNoDescriptions()
+        {
+            using (TestEnv source = new TestEnv())
+            using (TestEnv target = new TestEnv())
+            {
+                DBase db = TestEnv.Open(source.MainPath, "main");
+                TestEnv.AddEvent(db, DateTime.Now, "syslog", "alpha", 1);
+                TestEnv.AddEvent(db, DateTime.Now, "syslog", "beta", 2);
+                db.ShutDown();
+                string folder = Path.Combine(source.Folder, "out");
+                Directory.CreateDirectory(folder);
+                source.Run("/exportToFile", "/path:" + folder, "/password:s2");
+
+                target.Run("/importFromFiles", "/path:" + folder, "/password:s2");
+
+                Assert.Equal(new[] { "alpha", "beta" }, TestEnv.Column(target.MainPath, "main", "events", "monitored machine"));
+                Assert.Empty(TestEnv.Column(target.MainPath, "main", "descriptions", "description"));
+            }
+        }
+
+        [Fact]
         public void ImportWithAWrongPasswordImportsNothing()
         {
             using (TestEnv source = new TestEnv())

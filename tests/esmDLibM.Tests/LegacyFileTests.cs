@@ -47,6 +47,26 @@ namespace esmDLibM.Tests
         }
 
         [Fact]
+        public void StoresEachDescriptionIdOnce()
+        {
+            using (TestEnv env = new TestEnv())
+            {
+                string[] ids = { "1000|11707", "1000|2000|2000", "3000|11707" };
+                for (int i = 0; i < ids.Length; i++)
+                {
+                    string file = Path.Combine(env.Folder, i + ".exp");
+                    string[] descriptions = ("descriptions|description_id|" + ids[i]).Split('|');
+                    ExpWriter.Write(file, null, descriptions, new[] { "events", "date|time|event_id", "2020-05-06|10:11:1" + i + "|" + i });
+                    string output = env.Run("/importFromLegacyFile", "/path:" + env.Folder);
+                    Assert.True(File.Exists(file + ".imported"), output);
+                }
+
+                Assert.Equal(new[] { "1000", "11707", "2000", "3000" }, TestEnv.Column(env.MainPath, "main", "descriptions", "description id"));
+                Assert.Equal(new[] { "0", "1", "2" }, TestEnv.Column(env.MainPath, "main", "events", "event id"));
+            }
+        }
+
+        [Fact]
         public void SaysSoWhenTheFolderHasNoLegacyFiles()
         {
             using (TestEnv env = new TestEnv())

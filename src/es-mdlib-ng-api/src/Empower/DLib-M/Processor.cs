@@ -3930,6 +3930,7 @@ namespace DLibM
             foreach (var list in dataBlock)
             {
                 row = table.NewRow();
+                bool isIdStored = false;
 
                 foreach (var item in list)
                 {
@@ -3941,6 +3942,7 @@ namespace DLibM
 
                             if (DescriptionIdsInDLib.Contains(Convert.ToInt32(strData[1])))
                             {
+                                isIdStored = true;
                                 continue;
                             }
 
@@ -3967,7 +3969,7 @@ namespace DLibM
                             break;
                     }
                 }
-                temp.Add(row);
+                if (!isIdStored) temp.Add(row);
             }
 
             if (temp.Count > 0)
@@ -5439,11 +5441,11 @@ namespace DLibM
             long startRow = 0;
             long endRow = 0;
 
-            writeBinary.Write(m_descriptionsTableName);
-
             long allRows = totalDescriptions;
 
             if (allRows == 0) return 0;
+
+            writeBinary.Write(m_descriptionsTableName);
 
             // Try to insert max recs and if its less send recs to insert = table rows
             if (maxRecordsToInsert >= allRows)
