@@ -18,7 +18,15 @@ namespace DbImportExport
             Stream stream = new FileStream(path, FileMode.Open, FileAccess.Read);
             if (!string.IsNullOrEmpty(password))
                 stream = new EncryptedStream(stream, password);
-            return new CompoundFile(stream);
+            try
+            {
+                return new CompoundFile(stream);
+            }
+            catch
+            {
+                stream.Dispose();
+                throw;
+            }
         }
     }
 }

@@ -133,7 +133,7 @@ namespace MSSqlConnector
             }
             if (value is DateTime)
             {
-                return "'" + ((DateTime)value).ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture) + "'";
+                return "'" + ((DateTime)value).ToString("yyyy-MM-ddTHH:mm:ss.fff", CultureInfo.InvariantCulture) + "'";
             }
             return Convert.ToString(value, CultureInfo.InvariantCulture);
         }

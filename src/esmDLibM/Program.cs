@@ -757,7 +757,7 @@ namespace DLibM
 					string dbAuth = string.Empty;
 					List<string> logTypeList = new List<string>();
 
-					string serverName = DbConnections.DbConnsMgr.BackupDatabaseConnection.Server;
+					string serverName = DbConnections.DbConnsMgr.MainDatabaseConnection.Server;
 					string databaseName = DbConnections.DbConnsMgr.MainDatabaseConnection.DbName;
 					
 					bool DbUseWinAuth = DbConnections.DbConnsMgr.MainDatabaseConnection.UseWinAuth;
@@ -895,6 +895,7 @@ namespace DLibM
 					else
 					{
 						IncorrectCall();
+						return;
 					}
 
 					if (p.HasParameter("password"))
@@ -980,7 +981,7 @@ namespace DLibM
 							return;
 						}
 
-						if (File.Exists(dbName2))
+						if (File.Exists(path))
 						{
 							Console.WriteLine("File {0} exist change the name of the file!", dbName2);
 							return;
@@ -989,6 +990,7 @@ namespace DLibM
 					else
 					{
 						IncorrectCall();
+						return;
 					}
 
 					string mainName = DbConnections.DbConnsMgr.GetDbName(DbConnections.DbConnsMgr.MainFileStorage.DbName);
@@ -998,7 +1000,7 @@ namespace DLibM
 						if (!p.HasParameter("sourceEncPass"))
 						{
 							Console.WriteLine("Database is encrypted. The decryption password was not provided!");
-							Environment.Exit(0);
+							return;
 						}
 						else
 						{
@@ -1006,7 +1008,7 @@ namespace DLibM
 						    if (!DLib.v2.DBUtils.IsPasswordOK(DbConnections.DbConnsMgr.MainFileStorage.Path, mainName, sourceEncPass))
 						    {
 							   Console.WriteLine("The decryption password is incorrect!");
-							   Environment.Exit(0);
+							   return;
 						    }
 						    sourceEncrypted = true;
 						}
@@ -1153,6 +1155,7 @@ namespace DLibM
 					else
 					{
 						IncorrectCall();
+						return;
 					}
 
 					if (p.HasParameter("password"))
@@ -1207,7 +1210,6 @@ namespace DLibM
 						if (DLib.v2.DBUtils.DecryptDatabase(dbPath2, dbName3, pw))
 						{
 							Console.WriteLine("Database decryped successfully.");
-							return;
 						}
 					}
 					else
@@ -1221,7 +1223,6 @@ namespace DLibM
 						if (DLib.v2.DBUtils.EncryptDatabase(dbPath2, dbName3, pw))
 						{
 							Console.WriteLine("Database encrypted successfully.");
-							return;
 						}
 					}
 				}
@@ -1270,6 +1271,17 @@ namespace DLibM
 
 				LANDETROLog.LogException(e);
 				Console.WriteLine("Operation failed, please see debug logs for details.");
+			}
+			finally
+			{
+				// a job that ended early did not run to its end
+				if (hasJobId && status.IsRuning)
+				{
+					status.IsRuning = false;
+					status.LastRunSucceded = false;
+					status.LastRun = DateTime.Now;
+					MaintenanceSettingsMgr.SaveJobStatus(jobId, status);
+				}
 			}
 		}
 

@@ -26,8 +26,11 @@ namespace selmcrmi
         {
             foreach (Process process in Process.GetProcessesByName(name))
             {
-                process.Kill();
-                process.WaitForExit();
+                using (process)
+                {
+                    process.Kill();
+                    process.WaitForExit();
+                }
             }
         }
 

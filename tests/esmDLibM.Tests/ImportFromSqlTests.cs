@@ -94,6 +94,10 @@ namespace esmDLibM.Tests
                     Assert.Equal("WS-17", Col(env, "computer", 0));
                     Assert.Equal("S-1-5-21-500", Col(env, "user sid", 0));
                     Assert.Equal("C:\\secret.txt", Col(env, "field 00", 0));
+
+                    // with no server or database option, the main database connection of the settings
+                    env.Run("/importFromSql", "/logTypes:Security,syslog", filter, "/anonpass1:alpha", "/anonpass2:beta");
+                    Assert.Equal(new[] { "4625", "4625" }, TestEnv.Column(env.MainPath, "main", "events", "event id"));
                 }
             }
             finally

@@ -52,6 +52,12 @@ namespace esmDLibM.Tests
                 Assert.False(succeeded.IsRuning);
                 Assert.True(succeeded.LastRun > failed.LastRun);
                 Assert.Equal(new[] { Path.Combine(env.MainPath, "main") }, Directory.GetDirectories(env.MainPath));
+
+                // a job that stops early, here on a missing export folder, is not left running nor shown as a success
+                Assert.Contains("does not exist", env.Run("/exportToFile", "/path:" + Path.Combine(env.Folder, "missing"), jobId));
+                JobStatus stopped = Status(env, jobId);
+                Assert.False(stopped.LastRunSucceded);
+                Assert.False(stopped.IsRuning);
             }
         }
 

@@ -52,10 +52,13 @@ namespace DLib.v2
         }
 
         /// <summary>
-        /// Rewrites the table files of a database from one password (or none) to another (or none)
+        /// Rewrites the table files of a database from one password (or none) to another (or none); false when
+        /// the database is not encrypted with the old password
         /// </summary>
         private static bool Rewrite(string path, string name, string oldPassword, string newPassword)
         {
+            if (IsDbEncrypted(path, name) != (oldPassword != null) || !IsPasswordOK(path, name, oldPassword))
+                return false;
             DLibConnector.DLibAPI.CloseDBase(path, name);
             string dataPath = Path.Combine(path, name);
             foreach (string file in Directory.GetFiles(dataPath, "*.data").Concat(Directory.GetFiles(dataPath, "*.index")))

@@ -81,6 +81,7 @@ namespace DLib.v2
 
         public bool Insert(List<DRow> rows)
         {
+            int first = m_rows.Count;
             try
             {
                 foreach (DRow row in rows)
@@ -94,6 +95,7 @@ namespace DLib.v2
             }
             catch (Exception e)
             {
+                m_rows.RemoveRange(first, m_rows.Count - first);
                 GFILog.LogException(e);
                 return false;
             }
@@ -108,7 +110,8 @@ namespace DLib.v2
                 row.FromDataRow(dataRow, Info, this);
                 rows.Add(row);
             }
-            Insert(rows);
+            if (!Insert(rows))
+                throw new IOException("Cannot insert the rows into table " + Name + ".");
         }
 
         public List<long> GetRowIds(long start, long end)

@@ -226,6 +226,8 @@ namespace DLibM
             //Prepare a query that retrieves all records. That does not include any restrictions of any kind.
             DQuery qPlain1 = new DQuery(sourceDB.GetTable("events"), new List<FilteringConfig.FilterLine>(), null, EvaluationPolicy.hideUnknownResultsEvaluationPolicy, QueryCompileMode.textual);
             string idP1 = sourceDB.GetTable("events").AddQuery(qPlain1, out resErrCode, out resErrorMessage);
+            if (resErrCode != 0)
+                throw new Exception("Error adding query for table " + sourceDB.DataPath + "::events: " + resErrorMessage);
 
             //And run it on the source table
             sourceDB.GetTable("events").RunQuery(idP1, true);
@@ -234,6 +236,8 @@ namespace DLibM
             //Prepare a query that retrieves all records, but in the destination table.
             DQuery qPlainDest = new DQuery(destinationDB.GetTable("events"), new List<FilteringConfig.FilterLine>(), null, EvaluationPolicy.hideUnknownResultsEvaluationPolicy, QueryCompileMode.textual);
             string idP2 = destinationDB.GetTable("events").AddQuery(qPlainDest, out resErrCode, out resErrorMessage);
+            if (resErrCode != 0)
+                throw new Exception("Error adding query for table " + destinationDB.DataPath + "::events: " + resErrorMessage);
 
             //And run it on the destination table
             destinationDB.GetTable("events").RunQuery(idP2, true);
@@ -259,7 +263,10 @@ namespace DLibM
                         newDRowsCollection[i].FromDataRow(resDRows[i].ToDataRow(), destinationTableInfo, destDescriptionsTable);
                     }
 
-                    destDescriptionsTable.Insert(newDRowsCollection);
+                    if (!destDescriptionsTable.Insert(newDRowsCollection))
+                    {
+                        throw new Exception("Could not insert into destination table source rows from " + destRecordsCount + " to " + (destRecordsCount + diff) + ". Check DLib log for details.");
+                    }
 
                     destRecordsCount = destRecordsCount + diff + 1;
                     destinationTableInfo = destDescriptionsTable.Info;

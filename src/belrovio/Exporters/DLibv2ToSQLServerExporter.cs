@@ -169,6 +169,7 @@ namespace DLibM
             if (!IsInstanceValid)
             {
                 LANDETROLog.LogError("Not initalized, aborting!");
+                return false;
             }
 
             try
@@ -177,6 +178,8 @@ namespace DLibM
                 String errorStr;
                 DQuery query = new DQuery(dlibEventsTable, sourceFilters, null, EvaluationPolicy.AndSorterOnly, QueryCompileMode.NonSargable);
                 dlibQueryID = dlibEventsTable.AddQuery(query, out errorCode, out errorStr);
+                if (errorCode != 0)
+                    throw new Exception(errorStr);
                 dlibEventsTable.RunQuery(dlibQueryID, true);
                 RecordCount = dlibEventsTable.GetResultsCountForQuery(dlibQueryID);
             }
@@ -305,8 +308,8 @@ namespace DLibM
 
             LANDETROLog.LogInfo("Connecting to DLib server.");
             dlibDatabase = DLibConnector.DLibAPI.GetMainDBase();
-            dlibEventsTable = dlibDatabase.GetTable("events");
-            dlibDescriptionsTable = dlibDatabase.GetTable("descriptions");
+            dlibEventsTable = dlibDatabase?.GetTable("events");
+            dlibDescriptionsTable = dlibDatabase?.GetTable("descriptions");
             if (dlibDatabase == null || dlibDescriptionsTable == null || dlibEventsTable == null)
             {
                 LANDETROLog.LogError("Unexpected error occurred when connecting to DLib!");
@@ -442,9 +445,10 @@ namespace DLibM
             {
                 LANDETROLog.LogInfo("Shutting down.");
                 IsInstanceValid = false;
-
-                sqlClient.DisconnectFromServer();
             }
+
+            if (sqlClient != null)
+                sqlClient.DisconnectFromServer();
         }
 
         private bool PrepareTable()

@@ -398,8 +398,8 @@ namespace DLibM
 
                 //Converting from Dlib v.1.5 to Dlib v.2. (12:80%)
                 Program.DisplayProgressInfo(14, 14, 80, "Importing Descriptions for Events", "");
-                m_tableEvents = m_database.GetTable("descriptions");   
-                ImportDescriptions(m_tableEvents, m_connection);
+                DTable descriptionsTable = m_database.GetTable("descriptions");
+                ImportDescriptions(descriptionsTable, m_connection);
 
                 Console.WriteLine("Import completed succesfully.");
             }
@@ -3554,6 +3554,7 @@ namespace DLibM
                                     Program.DisplayProgressInfo(1, 1, 100, "Import failed!", "");
                                     Console.Write("Error when importing from legacy file {0}. \n", fp);
                                     Console.Write(e.Message);
+                                    m_cf.CloseFile();
                                     return;
                                 }
 
@@ -3564,6 +3565,7 @@ namespace DLibM
                         catch (Exception e)
                         {
                             GFILog.GFILog.LogError(e.Message);
+                            continue;
                         }
 
                         m_cf.CloseFile();
@@ -5171,10 +5173,10 @@ namespace DLibM
         /// <returns>0 if everything went well, otherwise an error code</returns>
         public int ExportToFile(string path, string sourceEncPass, string destinationEncPass, bool isEncrypted, bool isAnonymized, List<FilterLine> filterLines, bool deleteExportedEvents)
         {
+            Stream fileStream = null;
             try
             {
                 m_filterLines = filterLines;
-                Stream fileStream;
                 BinaryWriter writeBinary;
                 DBase database = null;
 
@@ -5210,11 +5212,19 @@ namespace DLibM
                 // get query events
                 eventsCount = GetDTableRowCont(eventsTable, m_filterLines, out currentQueryID, out errorCode);
                 if (errorCode != 0)  // add query or run query error
+                {
+                    fileStream.Close();
+                    System.IO.File.Delete(path);
                     return errorCode;
+                }
                 // get query descriptions
                 descriptionsCount = GetDTableRowCont(descriptionsTable, null, out descriptionsQueryID, out errorCode);
                 if (errorCode != 0)  // add query or run query error
+                {
+                    fileStream.Close();
+                    System.IO.File.Delete(path);
                     return errorCode;
+                }
 
                 m_totalRecords = eventsCount + descriptionsCount;
 
@@ -5286,6 +5296,11 @@ namespace DLibM
             catch (Exception e)
             {
                 Console.Write(e.Message);
+                if (fileStream != null)
+                {
+                    fileStream.Close();
+                    System.IO.File.Delete(path);
+                }
                 return -2;
             }
         }
@@ -5499,7 +5514,7 @@ namespace DLibM
 
                     endRow += rowsToInsert.Count;
                     totalProcent += insertPercent;
-                    copyProgressPercent += (int)Math.Floor(totalProcent);
+                    copyProgressPercent = (int)Math.Floor(totalProcent);
                     Program.DisplayProgressInfo((int)totalTasks, finishedTasks, copyProgressPercent, "Writing descriptions!", "");
 
                     Console.WriteLine(">>>Writing {0} records...", rowsToInsert.Count);
@@ -5620,10 +5635,10 @@ namespace DLibM
         /// <param name="filterLines"></param>
         public void ImportFromFile(string path, string password, List<FilterLine> filterLines)
         {
+            Stream fileStream = null;
             try
             {
                 m_filterLines = filterLines;
-                Stream fileStream;
                 DRow row;
 
                 int counter = 0;
@@ -5672,7 +5687,8 @@ namespace DLibM
                         Console.WriteLine("Version of this file is incorrect: {0}! This issue can be caused by: \n1.Decryption password is incorrect! \n2.You are attempting to import an older or newer Dlib data structure", streamFileFormatVersion.ToString());
                         GFILog.GFILog.LogWarning("Version of this file is incorrect: {0}! This issue can be caused by: \n1.Decryption password is incorrect! \n2.You are attempting to import an older or newer Dlib data structure", streamFileFormatVersion.ToString());
                         Program.DisplayProgressInfo(1, 1, 100, "Import operation failed!", "");
-                        return;
+                        readBinary.Close();
+                        continue;
                     }
                     Console.WriteLine("Version is: {0}", streamFileFormatVersion.ToString());
 
@@ -5714,7 +5730,7 @@ namespace DLibM
                         GFILog.GFILog.LogInfo(">>>Read {0} bytes from file...", length.ToString());
                         Console.WriteLine(">>>Read {0} bytes from file...", length.ToString());
                         byte[] compressed = new byte[length];
-                        readBinary.Read(compressed, 0, length);
+                        readBinary.BaseStream.ReadExactly(compressed, 0, length);
                         // Unpack and uncompress
                         List<DataRow> decompressedData = Utils.UnpackDataRows(Utils.UncompressObj<byte[]>(compressed));
                         FilterEvaluator filterEvaluator = new FilterEvaluator(table);
@@ -5734,7 +5750,7 @@ namespace DLibM
                                     row = CreateEventRow();
                                 }
 
-                                row.FromDataRow(line, m_evtTableInfo, table);
+                                row.FromDataRow(line, MainTableInfo, table);
 
                                 generators.Add(row);
 
@@ -5783,6 +5799,8 @@ namespace DLibM
             catch (Exception e)
             {
                 Console.Write(e.Message);
+                if (fileStream != null)
+                    fileStream.Close();
             }
         }
 
