@@ -50,7 +50,7 @@ namespace MSSqlConnector
                 ColumnDefinition definition = new ColumnDefinition(column.Name, column.Type);
                 if (definition.SqlType == null)
                 {
-                    selmcrmi.LANDETROLog.LogError("Column {0} has type {1}, which cannot be exported.", column.Name, column.Type.ToString());
+                    DLib.Common.Logging.GFILog.LogError("Column {0} has type {1}, which cannot be exported.", column.Name, column.Type.ToString());
                     return false;
                 }
                 sqlColumns.Add(definition);

@@ -107,7 +107,7 @@ namespace MSSqlConnector
             }
             catch (SqlException ex)
             {
-                LANDETROLog.LogError("SQL Server error {0} on table {1}: {2}", ex.Number, m_table, ex.Message);
+                DLib.Common.Logging.GFILog.LogError("SQL Server error {0} on table {1}: {2}", ex.Number, m_table, ex.Message);
                 return false;
             }
         }

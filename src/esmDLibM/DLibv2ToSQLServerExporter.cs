@@ -12,6 +12,8 @@ using System.Linq;
 
 namespace DLibM
 {
+    using GFILog = DLib.Common.Logging.GFILog;
+
     public class DLibv2ToSQLServerExporter
     {
         private Params cmdParams;
@@ -42,13 +44,13 @@ namespace DLibM
         {
             if (!IsInstanceValid)
             {
-                LANDETROLog.LogError("Not initialized, aborting!");
+                GFILog.LogError("Not initialized, aborting!");
                 return false;
             }
 
             if (String.IsNullOrEmpty(dlibQueryID) || RecordCount <= 0)
             {
-                LANDETROLog.LogError("Query not executed or executed with error, aborting!");
+                GFILog.LogError("Query not executed or executed with error, aborting!");
                 return false;
             }
 
@@ -145,19 +147,19 @@ namespace DLibM
                     if (dlibEventsTable.MarkDeletedFlag(dlibQueryID, true) != 0)
                     {
                         Console.WriteLine("Unable to mark records as deleted.");
-                        LANDETROLog.LogWarning("Unable to mark records as deleted.");
+                        GFILog.LogWarning("Unable to mark records as deleted.");
                     }
                     else
                     {
                         Console.WriteLine("Records marked as deleted.");
-                        LANDETROLog.LogWarning("Records marked as deleted.");
+                        GFILog.LogWarning("Records marked as deleted.");
                     }
                 }
             }
             catch (Exception ex)
             {
                 Console.WriteLine("Exception when copying data from DLibv2 to SQL Server. Exception: {0}. Inner exception: {1}.", ex.Message, ex.InnerException != null ? ex.InnerException.Message : string.Empty);
-                LANDETROLog.LogError("Exception when copying data from DLibv2 to SQL Server. Exception: {0}. Inner exception: {1}.", ex.Message, ex.InnerException != null ? ex.InnerException.Message : string.Empty);
+                GFILog.LogError("Exception when copying data from DLibv2 to SQL Server. Exception: {0}. Inner exception: {1}.", ex.Message, ex.InnerException != null ? ex.InnerException.Message : string.Empty);
                 success = false;
             }
 
@@ -168,7 +170,7 @@ namespace DLibM
         {
             if (!IsInstanceValid)
             {
-                LANDETROLog.LogError("Not initalized, aborting!");
+                GFILog.LogError("Not initalized, aborting!");
                 return false;
             }
 
@@ -186,7 +188,7 @@ namespace DLibM
             catch (Exception ex)
             {
                 Console.WriteLine("When importing to SQL Server, exception when executing from DLibv2 query: {0}.", ex.Message);
-                LANDETROLog.LogError("When importing to SQL Server, exception when executing from DLibv2 query: {0}.", ex.Message);
+                GFILog.LogError("When importing to SQL Server, exception when executing from DLibv2 query: {0}.", ex.Message);
 
                 RecordCount = -2;
                 dlibQueryID = String.Empty;
@@ -201,29 +203,29 @@ namespace DLibM
         {
             IsInstanceValid = false;
 
-            LANDETROLog.LogInfo("Checking connection parameters.");
+            GFILog.LogInfo("Checking connection parameters.");
             if (!cmdParams.HasParameter("server"))
             {
                 Console.WriteLine("No server specified.");
-                LANDETROLog.LogError("You need to specify server parameter!");
+                GFILog.LogError("You need to specify server parameter!");
                 return false;
             }
             if (!cmdParams.HasParameter("database"))
             {
                 Console.WriteLine("No database specified.");
-                LANDETROLog.LogError("You need to specify database parameter!");
+                GFILog.LogError("You need to specify database parameter!");
                 return false;
             }
             if (!cmdParams.HasParameter("dbauth"))
             {
                 Console.WriteLine("No dbauth specified.");
-                LANDETROLog.LogError("You need to specify dbauth parameter!");
+                GFILog.LogError("You need to specify dbauth parameter!");
                 return false;
             }
             if (!cmdParams.HasParameter("table"))
             {
                 Console.WriteLine("No table specified.");
-                LANDETROLog.LogError("You need to specify table parameter!");
+                GFILog.LogError("You need to specify table parameter!");
                 return false;
             }
 
@@ -241,19 +243,19 @@ namespace DLibM
             // fetch username and password if dbauth is not windows
             if (!useWindowsAuthentication)
             {
-                LANDETROLog.LogInfo("Fetching username and password.");
+                GFILog.LogInfo("Fetching username and password.");
                 // get username
                 if (!cmdParams.HasParameter("username"))
                 {
                     Console.WriteLine("No username specified.");
-                    LANDETROLog.LogError("You need to specify username parameter!");
+                    GFILog.LogError("You need to specify username parameter!");
                     return false;
                 }
                 // get password
                 if (!cmdParams.HasParameter("password"))
                 {
                     Console.WriteLine("No password specified.");
-                    LANDETROLog.LogError("You need to specify password parameter!");
+                    GFILog.LogError("You need to specify password parameter!");
                     return false;
                 }
 
@@ -272,89 +274,89 @@ namespace DLibM
 
             if (!MSSqlAPI.CreateMSSqlClient(sqlConnectionInfo, database, table, out errorMessage, out sqlClient))
             {
-                LANDETROLog.LogError(errorMessage);
+                GFILog.LogError(errorMessage);
                 Console.WriteLine(errorMessage);
                 return false;
             }
 
-            LANDETROLog.LogInfo(errorMessage);
+            GFILog.LogInfo(errorMessage);
             Console.WriteLine(errorMessage);
 
-            LANDETROLog.LogInfo("Successfully connected to Sql Server!");
+            GFILog.LogInfo("Successfully connected to Sql Server!");
             Console.WriteLine("Successfully connected to Sql Server!");
 
             // connect to dlib
             // encryption must be ok before connecting to dlib server!
-            LANDETROLog.LogInfo("Checking encryption.");
+            GFILog.LogInfo("Checking encryption.");
             DbConnInfo descriptor = DbConnsMgr.MainFileStorage;
             if (DBUtils.IsDbEncrypted(descriptor.Path, descriptor.DbName))
             {
                 if (!cmdParams.HasParameter("sourceEncPass"))
                 {
                     Console.WriteLine("Encryption is enabled, but sourceEncPass specified!");
-                    LANDETROLog.LogError("Encryption is enabled, but sourceEncPass specified!");
+                    GFILog.LogError("Encryption is enabled, but sourceEncPass specified!");
                     return false;
                 }
 
                 if (!DBUtils.IsPasswordOK(descriptor.Path, descriptor.DbName, cmdParams.FetchParamValue("sourceEncPass")))
                 {
                     Console.WriteLine("Encryption is enabled, but sourceEncPass is incorrect!");
-                    LANDETROLog.LogError("Encryption is enabled, but sourceEncPass is incorrect!");
+                    GFILog.LogError("Encryption is enabled, but sourceEncPass is incorrect!");
                     return false;
                 }
                 Console.WriteLine("Encryption is enabled - sourceEncPass validated!");
-                LANDETROLog.LogError("Encryption is enabled - sourceEncPass validated!");
+                GFILog.LogError("Encryption is enabled - sourceEncPass validated!");
             }
 
-            LANDETROLog.LogInfo("Connecting to DLib server.");
+            GFILog.LogInfo("Connecting to DLib server.");
             dlibDatabase = DLibConnector.DLibAPI.GetMainDBase();
             dlibEventsTable = dlibDatabase?.GetTable("events");
             dlibDescriptionsTable = dlibDatabase?.GetTable("descriptions");
             if (dlibDatabase == null || dlibDescriptionsTable == null || dlibEventsTable == null)
             {
-                LANDETROLog.LogError("Unexpected error occurred when connecting to DLib!");
+                GFILog.LogError("Unexpected error occurred when connecting to DLib!");
                 Console.WriteLine("Unexpected error occurred when connecting to DLib!");
                 return false;
             }
 
-            LANDETROLog.LogInfo("Successfully connected to DLib Server!");
+            GFILog.LogInfo("Successfully connected to DLib Server!");
             Console.WriteLine("Successfully connected to DLib Server!");
 
             // CHECK ANONYMIZATION
 
-            LANDETROLog.LogInfo("Checking anonymization.");
+            GFILog.LogInfo("Checking anonymization.");
             if (EncryptionSettings.AnonymizeData)
             {
                 if (!cmdParams.HasParameter("anonpass1"))
                 {
                     Console.WriteLine("Anonymization is enabled, anonpass1 is needed!");
-                    LANDETROLog.LogError("Anonymization is enabled, anonpass1 is needed!");
+                    GFILog.LogError("Anonymization is enabled, anonpass1 is needed!");
                     return false;
                 }
                 if (cmdParams.FetchParamValue("anonpass1") != EncryptionSettings.Password1)
                 {
                     Console.WriteLine("Anonymization is enabled, but anonpass1 is incorrect!");
-                    LANDETROLog.LogError("Anonymization is enabled, but anonpass1 is incorrect!");
+                    GFILog.LogError("Anonymization is enabled, but anonpass1 is incorrect!");
                     return false;
                 }
                 if (!cmdParams.HasParameter("anonpass2"))
                 {
                     Console.WriteLine("Anonymization is enabled, anonpass2 is needed!");
-                    LANDETROLog.LogError("Anonymization is enabled, anonpass2 is needed!");
+                    GFILog.LogError("Anonymization is enabled, anonpass2 is needed!");
                     return false;
                 }
                 if (cmdParams.FetchParamValue("anonpass2") != EncryptionSettings.Password2)
                 {
                     Console.WriteLine("Anonymization is enabled, but anonpass2 is incorrect!");
-                    LANDETROLog.LogError("Anonymization is enabled, but anonpass2 is incorrect!");
+                    GFILog.LogError("Anonymization is enabled, but anonpass2 is incorrect!");
                     return false;
                 }
                 Console.WriteLine("Anonymization is enabled - password(s) are ok.");
-                LANDETROLog.LogInfo("Anonymization is enabled - password(s) are ok.");
+                GFILog.LogInfo("Anonymization is enabled - password(s) are ok.");
             }
 
             // FETCH COLUMNS
-            LANDETROLog.LogInfo("Fetching columns.");
+            GFILog.LogInfo("Fetching columns.");
             if (cmdParams.HasParameter("tableColumns"))
             {
                 try
@@ -367,7 +369,7 @@ namespace DLibM
                 catch (Exception ex)
                 {
                     Console.WriteLine("Error when decoding columns!");
-                    LANDETROLog.LogExceptionEx("Exception when decoding columns", ex);
+                    GFILog.LogExceptionEx("Exception when decoding columns", ex);
                     return false;
                 }
             }
@@ -375,30 +377,30 @@ namespace DLibM
             {
                 dlibColumns = dlibEventsTable.Info.Columns.StandardColumns;
                 Console.WriteLine("Exporting all columns.");
-                LANDETROLog.LogInfo("Exporting all columns.");
+                GFILog.LogInfo("Exporting all columns.");
             }
 
             if (cmdParams.HasSimpleParam("descriptions"))
             {
                 exportDescription = true;
                 Console.WriteLine("Descriptions will be exported.");
-                LANDETROLog.LogInfo("Descriptions will be exported.");
+                GFILog.LogInfo("Descriptions will be exported.");
             }
 
             if (cmdParams.HasSimpleParam("markEventsAsDeleted"))
             {
                 markRecordsAsDelete = true;
                 Console.WriteLine("Records will be marked as deleted.");
-                LANDETROLog.LogInfo("Records will be marked as deleted.");
+                GFILog.LogInfo("Records will be marked as deleted.");
             }
 
             // CONVERT COLUMNS TO SQL SERVER
-            LANDETROLog.LogInfo("Converting columns.");
+            GFILog.LogInfo("Converting columns.");
             List<MSSqlConnector.ColumnDefinition> sqlColumnList = new List<MSSqlConnector.ColumnDefinition>();
             if (!MSSqlAPI.ConvertColumnList(dlibColumns, ref sqlColumnList, exportDescription))
             {
                 Console.WriteLine("Error when converting columns!");
-                LANDETROLog.LogError("Error when converting columns!");
+                GFILog.LogError("Error when converting columns!");
                 return false;
             }
 
@@ -409,24 +411,24 @@ namespace DLibM
             }
 
             // PREPARE SQL TABLE
-            LANDETROLog.LogInfo("Preparing table.");
+            GFILog.LogInfo("Preparing table.");
             if (!PrepareTable())
             {
                 Console.WriteLine("Error when preparing destination table!");
-                LANDETROLog.LogError("Error when preparing destination table!");
+                GFILog.LogError("Error when preparing destination table!");
                 return false;
             }
 
             // LOAD DESCRIPTION CACHE IF NEEDED
             if (exportDescription)
             {
-                LANDETROLog.LogInfo("Loading descriptions cache.");
+                GFILog.LogInfo("Loading descriptions cache.");
                 descriptionsCache = new Dictionary<int, DescriptionsHelper.DescriptionInfo>();
                 DescriptionsHelper.UpdateDescriptionCache(ref descriptionsCache, dlibDescriptionsTable, ref descriptionsTableLastCacheCount);
             }
 
             // CREATE FILTERS
-            LANDETROLog.LogInfo("Loading export filters.");
+            GFILog.LogInfo("Loading export filters.");
             sourceFilters = new List<FilteringConfig.FilterLine>();
             sourceFilters = Program.get_filter(sourceFilters, cmdParams);
             if (sourceFilters.Count == 0)
@@ -434,7 +436,7 @@ namespace DLibM
                 sourceFilters = null;
             }
 
-            LANDETROLog.LogInfo("Initialization completed successfully.");
+            GFILog.LogInfo("Initialization completed successfully.");
             IsInstanceValid = true;
             return true;
         }        
@@ -443,7 +445,7 @@ namespace DLibM
         {
             if (IsInstanceValid)
             {
-                LANDETROLog.LogInfo("Shutting down.");
+                GFILog.LogInfo("Shutting down.");
                 IsInstanceValid = false;
             }
 
@@ -455,13 +457,13 @@ namespace DLibM
         {
             if (sqlClient.TableExists())
             {
-                LANDETROLog.LogInfo("Table exists, updating.");
+                GFILog.LogInfo("Table exists, updating.");
                 Console.WriteLine("Table exists, updating.");
                 return sqlClient.UpdateTable((IEnumerable<MSSqlConnector.ColumnDefinition>)sqlColumns.Values);
             }
             else
             {
-                LANDETROLog.LogInfo("Table does not exists, creating.");
+                GFILog.LogInfo("Table does not exists, creating.");
                 Console.WriteLine("Table does not exists, creating.");
                 return sqlClient.CreateTable((IEnumerable<MSSqlConnector.ColumnDefinition>)sqlColumns.Values);
             }
@@ -498,7 +500,7 @@ namespace DLibM
                         MSSqlConnector.ColumnDefinition columnDef;
                         if (!sqlColumns.TryGetValue(sqlColumn, out columnDef))
                         {
-                            LANDETROLog.LogWarning("For DLib column {0}, corresponding SQL column {1}, no columkn definition object was found.", columns[i], sqlColumn);
+                            GFILog.LogWarning("For DLib column {0}, corresponding SQL column {1}, no columkn definition object was found.", columns[i], sqlColumn);
                             continue;
                         }
 
@@ -556,7 +558,7 @@ namespace DLibM
                     }
                     else
                     {
-                        LANDETROLog.LogWarning("Expected description for description id {0} was not found. Ignored.", descriptionID);
+                        GFILog.LogWarning("Expected description for description id {0} was not found. Ignored.", descriptionID);
                     }
                 }
 

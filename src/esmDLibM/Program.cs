@@ -25,6 +25,8 @@ using Microsoft.Win32;
 
 namespace DLibM
 {
+	using GFILog = DLib.Common.Logging.GFILog;
+
 	class Program
 	{
 		private static readonly Random Rnd = new Random();
@@ -404,17 +406,17 @@ namespace DLibM
 						}
 						else
 						{
-							LANDETROLog.LogWarning("Cannot decode file: {0}", new object[] { filePath });
+							GFILog.LogWarning("Cannot decode file: {0}", new object[] { filePath });
 						}
 					}
 					else
 					{
-						LANDETROLog.LogWarning("File: {0} is empty", new object[] { filePath });
+						GFILog.LogWarning("File: {0} is empty", new object[] { filePath });
 					}
 				}
 				else
 				{
-					LANDETROLog.LogWarning("Cannot find the file: {0}", new object[] { filePath });
+					GFILog.LogWarning("Cannot find the file: {0}", new object[] { filePath });
 				}
 #endregion decode file
 			}
@@ -476,7 +478,7 @@ namespace DLibM
 				{
 					DisplayProgressInfo(6, 0, 5, "Start commit deletion!", "");
 					Console.WriteLine("Starting commit deleted records operation.");
-					LANDETROLog.LogInfo("Starting commit deleted records operation.");
+					GFILog.LogInfo("Starting commit deleted records operation.");
 					bool isMain = !p.HasParameter("dbPath") && !p.HasParameter("dbName");
 
 					string dbPathTemp = p.HasParameter("dbPath") ? p.FetchParamValue("dbPath") : DbConnections.DbConnsMgr.MainFileStorage.Path;
@@ -485,7 +487,7 @@ namespace DLibM
 					bool isUiRuning = ProcessUtils.IsProcessRuning("esmui");
 					if (isUiRuning)
 					{
-						LANDETROLog.LogInfo("UI Is running");
+						GFILog.LogInfo("UI Is running");
 					}
 
 					string passToDb = string.Empty;
@@ -515,7 +517,7 @@ namespace DLibM
 						{
 							// Unusual situation, we need to just rename the local database and leave.
 							Console.WriteLine("Only temporary database exists, stopping services and renaming");
-							LANDETROLog.LogWarning("Only temporary database exists, stopping services and renaming");
+							GFILog.LogWarning("Only temporary database exists, stopping services and renaming");
 							ProcessUtils.StopAllServices();
 							ProcessUtils.KillProcess("esmui");
 							DLibAPI.CloseDBase(dbPathTemp, dbName2);
@@ -523,13 +525,13 @@ namespace DLibM
 							ProcessUtils.StartAllServices();
 							if (isUiRuning && !p.HasSimpleParam("scheduled"))
 							{
-								LANDETROLog.LogInfo("Attempting to start UI.");
+								GFILog.LogInfo("Attempting to start UI.");
 								ProcessUtils.StartProcess("esmui", "", false);
 							}
 
 							res = true;
 							Console.WriteLine("Operation completed.");
-							LANDETROLog.LogInfo("Operation completed.");
+							GFILog.LogInfo("Operation completed.");
 						}
 						else
 						{
@@ -584,55 +586,55 @@ namespace DLibM
 								if (tempExist)
 								{
 									Console.WriteLine("Skipping initial copy.");
-									LANDETROLog.LogInfo("Skipping initial copy.");
+									GFILog.LogInfo("Skipping initial copy.");
 								}
 								else
 								{
 									Console.WriteLine("Performing initial copy.");
-									LANDETROLog.LogInfo("Performing initial copy.");
+									GFILog.LogInfo("Performing initial copy.");
 									// Perform initial copy with minimal lock in EM.
 									importer.Import(new List<FilterLine>());
 								}
 
 								Console.WriteLine("Stopping services and ui.");
-								LANDETROLog.LogInfo("Stopping services and ui.");
+								GFILog.LogInfo("Stopping services and ui.");
 								DisplayProgressInfo(6, 2, 20, "Stop service and UI!", "");
 								ProcessUtils.StopAllServices();
 								ProcessUtils.KillProcess("esmui");
 
 								Console.WriteLine("Performing final sync.");
-								LANDETROLog.LogInfo("Performing final sync.");
+								GFILog.LogInfo("Performing final sync.");
 								DisplayProgressInfo(6, 3, 30, "Move records to other database!", "Check if main database has other records that need moving!");
 								// Perform sync after service and ui are stopped, thus avoiding synchronization problems.
 								importer.SyncDbs();
 								Console.WriteLine("Switching databases.");
-								LANDETROLog.LogInfo("Switching databases.");
+								GFILog.LogInfo("Switching databases.");
 								DisplayProgressInfo(6, 4, 40, "Delete main database!", "Delete main database and rename the temp database!");
 								DLibAPI.CloseDBase(dbPathTemp, dbNameMain);
 								DLibAPI.CloseDBase(dbPathTemp, dbName2);
 								DLibAPI.DeleteDBase(dbPathTemp, dbNameMain);
 								DLibAPI.RenameDBase(dbPathTemp, dbName2, dbNameMain);
 								Console.WriteLine("Starting services.");
-								LANDETROLog.LogInfo("Starting services.");
+								GFILog.LogInfo("Starting services.");
 								
 								DisplayProgressInfo(6, 5, 90, "Start EventsManager Console!", "");
 								
 								ProcessUtils.StartAllServices();
 								if (isUiRuning && !p.HasSimpleParam("scheduled"))
 								{
-									LANDETROLog.LogInfo("Attempting to start UI");
+									GFILog.LogInfo("Attempting to start UI");
 									ProcessUtils.StartProcess("esmui", "", false);
 								}
 								DisplayProgressInfo(6, 6, 100, "Commit deletion finished!", "");
 								Console.WriteLine("Commit deletion finished!");
 
-								LANDETROLog.LogInfo("Commit deletion finished!");
+								GFILog.LogInfo("Commit deletion finished!");
 								res = true;
 							}
 							else
 							{
 								Console.WriteLine("Invalid parameters, aborting operation.");
-								LANDETROLog.LogError("Invalid parameters, aborting operation.");
+								GFILog.LogError("Invalid parameters, aborting operation.");
 								throw new Exception("Invalid parameters, aborting operation.");
 							}
 						}
@@ -1040,28 +1042,28 @@ namespace DLibM
 							if (anonPass1 != EncryptionSettings.Password1)
 							{
 								Console.WriteLine("Anonymization password is incorrect. No export will be performed.");
-								LANDETROLog.LogError("Anonymization password is incorrect. No export will be performed.");
+								GFILog.LogError("Anonymization password is incorrect. No export will be performed.");
 								return;
 							}
 
 							if (anonPass2 != EncryptionSettings.Password2)
 							{
 								Console.WriteLine("Anonymization passwords are incorrect. No export will be performed.");
-								LANDETROLog.LogError("Anonymization passwords are incorrect. No export will be performed.");
+								GFILog.LogError("Anonymization passwords are incorrect. No export will be performed.");
 								return;
 							}
 						}
 						else
 						{
 							Console.WriteLine("Anonymization does not apply. Corresponding parameters will be ignored.");
-							LANDETROLog.LogInfo("Anonymization does not apply. Corresponding parameters will be ignored.");
+							GFILog.LogInfo("Anonymization does not apply. Corresponding parameters will be ignored.");
 							anon = false;
 						}
 					}
 					else if (EncryptionSettings.AnonymizeData)
 					{
 						Console.WriteLine("No anonymization passwords were supplied, but anonymization applies.");
-						LANDETROLog.LogError("No anonymization passwords were supplied, but anonymization applies.");
+						GFILog.LogError("No anonymization passwords were supplied, but anonymization applies.");
 						return;
 					}
 
@@ -1090,9 +1092,9 @@ namespace DLibM
 				{
 					DisplayProgressInfo(4, 1, 1, "Initializing ...", string.Empty);
 					System.Console.WriteLine("Initializing ...");
-					LANDETROLog.LogInfo("Creating exporter.");
+					GFILog.LogInfo("Creating exporter.");
 					DLibv2ToSQLServerExporter exporter = new DLibv2ToSQLServerExporter(p);
-					LANDETROLog.LogInfo("Initializing exporter.");
+					GFILog.LogInfo("Initializing exporter.");
 					if (!exporter.Initialize())
 					{
 						DisplayProgressInfo(4, 4, 100, "Export failed!", string.Empty);
@@ -1101,7 +1103,7 @@ namespace DLibM
 						status.LastRunSucceded = false;
 					}
 
-					LANDETROLog.LogInfo("Executing query.");
+					GFILog.LogInfo("Executing query.");
 					if (exporter.IsInstanceValid)
 					{
 						DisplayProgressInfo(4, 2, 10, "Executing query ...", string.Empty);
@@ -1114,7 +1116,7 @@ namespace DLibM
 						}
 					}
 
-					LANDETROLog.LogInfo("Copy data.");
+					GFILog.LogInfo("Copy data.");
 					if (exporter.IsInstanceValid && exporter.RecordCount > 0)
 					{
 						string msg = string.Format("Copied {0} of {1} records ...", 0, exporter.RecordCount);
@@ -1129,7 +1131,7 @@ namespace DLibM
 						}
 					}
 
-					LANDETROLog.LogInfo("Shutdown exporter.");
+					GFILog.LogInfo("Shutdown exporter.");
 					if (exporter.IsInstanceValid)
 					{
 						exporter.Shutdown();
@@ -1269,7 +1271,7 @@ namespace DLibM
 					MaintenanceSettingsMgr.SaveJobStatus(jobId, status);
 				}
 
-				LANDETROLog.LogException(e);
+				GFILog.LogException(e);
 				Console.WriteLine("Operation failed, please see debug logs for details.");
 			}
 			finally
@@ -1357,7 +1359,7 @@ namespace DLibM
 			}
 			catch (Exception e)
 			{
-				LANDETROLog.LogError("Failed to get date period filter: {0}", new object[] { e.Message });
+				GFILog.LogError("Failed to get date period filter: {0}", new object[] { e.Message });
 				return null;
 			}
 			return filterLine;

@@ -50,7 +50,7 @@ namespace selmcrmi
             string program = Path.Combine(AppContext.BaseDirectory, name);
             if (!File.Exists(program))
             {
-                LANDETROLog.LogWarning("Cannot find the program: {0}", program);
+                DLib.Common.Logging.GFILog.LogWarning("Cannot find the program: {0}", program);
                 return;
             }
             using (Process process = Process.Start(program, args))
