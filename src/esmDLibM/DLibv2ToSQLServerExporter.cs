@@ -67,7 +67,7 @@ namespace DLibM
                     throw new Exception("Exception when creating SQL Server insert data table object. Check logs for details.");
                 }
 
-                long currentStartRow = 0;
+                long dataTableRowCount = 0;
                 long currentEndRow = 0;
                 long recordCountCopiedSQL = 0;
                 long startRow = 0;
@@ -76,7 +76,7 @@ namespace DLibM
                 {
                     currentEndRow = Math.Min(startRow + readFromDLibPageSize - 1, RecordCount - 1);
 
-                    List<DRow> rows = dlibEventsTable.GetResultsForQuery(dlibQueryID, (long)startRow, (long)currentEndRow);
+                    List<DRow> rows = dlibEventsTable.GetResultsForQuery(dlibQueryID, startRow, currentEndRow);
                     if (rows == null || rows.Count <= 0)
                     {
                         string message = "Returned rows list was null";
@@ -94,22 +94,22 @@ namespace DLibM
                         throw new Exception("Cannot fetch data from DLib.", new Exception(message));
                     }
 
-                    long preAppendCount = currentStartRow + rows.Count;
-                    currentStartRow += AppendRecordsToDataTable(dataTable, rows, columnMap);
-                    if (currentStartRow != preAppendCount)
+                    long preAppendCount = dataTableRowCount + rows.Count;
+                    dataTableRowCount += AppendRecordsToDataTable(dataTable, rows, columnMap);
+                    if (dataTableRowCount != preAppendCount)
                     {
-                        string message = String.Format("Error when preparing data for insert. {0} records were expected, {1} are prepared.", preAppendCount, currentStartRow);
+                        string message = String.Format("Error when preparing data for insert. {0} records were expected, {1} are prepared.", preAppendCount, dataTableRowCount);
                         throw new Exception(message);
                     }
 
-                    if (currentStartRow >= writeToSQLPageSize)
+                    if (dataTableRowCount >= writeToSQLPageSize)
                     {
                         if (!sqlClient.Insert(dataTable, sqlColumns.Values))
                         {
                             throw new Exception("Insert failed. Check logs for details.");
                         }
 
-                        recordCountCopiedSQL += currentStartRow;
+                        recordCountCopiedSQL += dataTableRowCount;
 
                         int displayPercent = percentCompletedStart + (int)((double)displayPercentRange * (double)recordCountCopiedSQL / (double)RecordCount);
                         string message = String.Format("Copied {0} of {1} records ...", recordCountCopiedSQL, RecordCount);
@@ -122,19 +122,19 @@ namespace DLibM
                             throw new Exception("Exception when creating SQL Server insert data table object. Check logs for details.");
                         }
 
-                        currentStartRow = 0;
+                        dataTableRowCount = 0;
                     }
 
                     startRow = currentEndRow + 1;
                 }
 
-                if (currentStartRow > 0)
+                if (dataTableRowCount > 0)
                 {
                     if (!sqlClient.Insert(dataTable, sqlColumns.Values))
                     {
                         throw new Exception("Insert failed. Check logs for details.");
                     }
-                    recordCountCopiedSQL += currentStartRow;
+                    recordCountCopiedSQL += dataTableRowCount;
 
                     string message = String.Format("Copied {0} of {1} records ...", recordCountCopiedSQL, RecordCount);
                     Program.DisplayProgressInfo(totalTasks, finishedTasks, percentCompletedFinish, "Copying data ...", message);
@@ -430,7 +430,7 @@ namespace DLibM
             // CREATE FILTERS
             GFILog.LogInfo("Loading export filters.");
             sourceFilters = new List<FilteringConfig.FilterLine>();
-            sourceFilters = Program.get_filter(sourceFilters, cmdParams);
+            sourceFilters = Program.GetFilter(sourceFilters, cmdParams);
             if (sourceFilters.Count == 0)
             {
                 sourceFilters = null;
@@ -459,13 +459,13 @@ namespace DLibM
             {
                 GFILog.LogInfo("Table exists, updating.");
                 Console.WriteLine("Table exists, updating.");
-                return sqlClient.UpdateTable((IEnumerable<MSSqlConnector.ColumnDefinition>)sqlColumns.Values);
+                return sqlClient.UpdateTable(sqlColumns.Values);
             }
             else
             {
                 GFILog.LogInfo("Table does not exists, creating.");
                 Console.WriteLine("Table does not exists, creating.");
-                return sqlClient.CreateTable((IEnumerable<MSSqlConnector.ColumnDefinition>)sqlColumns.Values);
+                return sqlClient.CreateTable(sqlColumns.Values);
             }
         }
 
@@ -524,7 +524,7 @@ namespace DLibM
                                 newSQLRecord[sqlColumn] = (long)values[i];
                                 break;
                             case TypeCode.Double:
-                                newSQLRecord[sqlColumn] = (double)(double)values[i];
+                                newSQLRecord[sqlColumn] = (double)values[i];
                                 break;
                             case TypeCode.DateTime:
                                 newSQLRecord[sqlColumn] = (DateTime)values[i];
@@ -535,7 +535,7 @@ namespace DLibM
                                 {
                                     inp = inp.Substring(0, 4000);
                                 }
-                                newSQLRecord[sqlColumn] = (string)inp;
+                                newSQLRecord[sqlColumn] = inp;
                                 break;
                             default:
                                 throw new Exception(string.Format("Unsupported type code {0}", columnDef.DLibColumnType));

@@ -127,7 +127,7 @@ namespace DLibM
 				"\t\t [/anonpass2:<password>] \n");
 		}
 
-		public static List<FilterLine> get_filter(List<FilterLine> filterLines, Params p)
+		public static List<FilterLine> GetFilter(List<FilterLine> filterLines, Params p)
 		{
 			string filter_value = "";
 			string filter = string.Empty;
@@ -165,7 +165,7 @@ namespace DLibM
 					}
 					if (isValid == 1)
 					{
-						filterLines.Add(filter_1(filter_value));
+						filterLines.Add(LogFormatFilter(filter_value));
 					}
 
 				}
@@ -173,7 +173,7 @@ namespace DLibM
 				if (p.HasParameter("machine"))
 				{
 					filter_value = p.FetchParamValue("machine");
-					filterLines.Add(filter_2(filter_value));
+					filterLines.Add(MachineFilter(filter_value));
 
 				}
 				if (p.HasParameter("importance"))
@@ -187,7 +187,7 @@ namespace DLibM
 					}
 					if (isValid == 1)
 					{
-						filterLines.Add(filter_3(filter_value));
+						filterLines.Add(ImportanceFilter(filter_value));
 					}
 				}
 				isValid = 1;
@@ -202,14 +202,14 @@ namespace DLibM
 					}
 					if (isValid == 1)
 					{
-						filterLines.Add(filter_4(filter_value));
+						filterLines.Add(OccurredFilter(filter_value));
 					}
 				}
 			}
 			return filterLines;
 		}
 
-		public static FilterLine filter_1(string filter_value)
+		public static FilterLine LogFormatFilter(string filter_value)
 		{
 			FilterLine firstLine = new FilterLine();
 			firstLine.OpenedBracketsCount = 1;
@@ -232,7 +232,7 @@ namespace DLibM
 			firstLine = new FilterLine(firstLine);
 			return firstLine;
 		}
-		public static FilterLine filter_2(string filter_value)
+		public static FilterLine MachineFilter(string filter_value)
 		{
 			FilterLine firstLine = new FilterLine();
 			firstLine.OpenedBracketsCount = 1;
@@ -256,7 +256,7 @@ namespace DLibM
 			return firstLine;
 		}
 
-		public static FilterLine filter_3(string filter_value)
+		public static FilterLine ImportanceFilter(string filter_value)
 		{
 			FilterLine firstLine = new FilterLine();
 			firstLine.OpenedBracketsCount = 1;
@@ -297,7 +297,7 @@ namespace DLibM
 			firstLine = new FilterLine(firstLine);
 			return firstLine;
 		}
-		public static FilterLine filter_4(string filter_value)
+		public static FilterLine OccurredFilter(string filter_value)
 		{
 			FilterLine firstLine = new FilterLine();
 			firstLine.OpenedBracketsCount = 1;
@@ -483,7 +483,7 @@ namespace DLibM
 
 					string dbPathTemp = p.HasParameter("dbPath") ? p.FetchParamValue("dbPath") : DbConnections.DbConnsMgr.MainFileStorage.Path;
 					string dbNameMain = p.HasParameter("dbName") ? p.FetchParamValue("dbName") : DbConnections.DbConnsMgr.MainFileStorage.DbName;
-					string dbName2 = dbNameMain + "(" + Math.Abs(dbNameMain.GetHashCode()) + ")";
+					string dbNameTemp = dbNameMain + "(" + Math.Abs(dbNameMain.GetHashCode()) + ")";
 					bool isUiRuning = ProcessUtils.IsProcessRuning("esmui");
 					if (isUiRuning)
 					{
@@ -513,15 +513,15 @@ namespace DLibM
 					if (eventsTable.IsDeletionEnabled())
 					{
 						DisplayProgressInfo(6, 1, 10, "Perform recovery!", "");
-						if (DLibAPI.ExistsDBase(dbPathTemp, dbName2) && !DLibAPI.ExistsDBase(dbPathTemp, dbNameMain))
+						if (DLibAPI.ExistsDBase(dbPathTemp, dbNameTemp) && !DLibAPI.ExistsDBase(dbPathTemp, dbNameMain))
 						{
 							// Unusual situation, we need to just rename the local database and leave.
 							Console.WriteLine("Only temporary database exists, stopping services and renaming");
 							GFILog.LogWarning("Only temporary database exists, stopping services and renaming");
 							ProcessUtils.StopAllServices();
 							ProcessUtils.KillProcess("esmui");
-							DLibAPI.CloseDBase(dbPathTemp, dbName2);
-							DLibAPI.RenameDBase(dbPathTemp, dbName2, dbNameMain);
+							DLibAPI.CloseDBase(dbPathTemp, dbNameTemp);
+							DLibAPI.RenameDBase(dbPathTemp, dbNameTemp, dbNameMain);
 							ProcessUtils.StartAllServices();
 							if (isUiRuning && !p.HasSimpleParam("scheduled"))
 							{
@@ -535,13 +535,13 @@ namespace DLibM
 						}
 						else
 						{
-							bool tempExist = DLibAPI.ExistsDBase(dbPathTemp, dbName2);
+							bool tempExist = DLibAPI.ExistsDBase(dbPathTemp, dbNameTemp);
 
 							List<string> copyDataArgs = new List<string>
 							{
 								"/copyData",
 								string.Format("/destinationPath:{0}", dbPathTemp),
-								string.Format("/destinationName:{0}", dbName2),
+								string.Format("/destinationName:{0}", dbNameTemp),
 								string.Format("/sourcePath:{0}", dbPathTemp),
 								string.Format("/sourceName:{0}", dbNameMain)
 							};
@@ -611,9 +611,9 @@ namespace DLibM
 								GFILog.LogInfo("Switching databases.");
 								DisplayProgressInfo(6, 4, 40, "Delete main database!", "Delete main database and rename the temp database!");
 								DLibAPI.CloseDBase(dbPathTemp, dbNameMain);
-								DLibAPI.CloseDBase(dbPathTemp, dbName2);
+								DLibAPI.CloseDBase(dbPathTemp, dbNameTemp);
 								DLibAPI.DeleteDBase(dbPathTemp, dbNameMain);
-								DLibAPI.RenameDBase(dbPathTemp, dbName2, dbNameMain);
+								DLibAPI.RenameDBase(dbPathTemp, dbNameTemp, dbNameMain);
 								Console.WriteLine("Starting services.");
 								GFILog.LogInfo("Starting services.");
 								
@@ -956,7 +956,7 @@ namespace DLibM
 				if (p.HasSimpleParam("exportToFile"))
 				{
 					string path = string.Empty;
-					string dbName2 = string.Empty;
+					string fileName = string.Empty;
 					bool anon = false;
 					string sourceEncPass = string.Empty;
 					bool sourceEncrypted = false;
@@ -966,15 +966,15 @@ namespace DLibM
 						path = p.FetchParamValue("path");
 
 						DateTime now = DateTime.Now;
-						dbName2 = now.Year + "" + now.Month + "" + now.Day + "" + now.Hour + "" + now.Minute + "" + now.Second + ".dat";
+						fileName = now.Year + "" + now.Month + "" + now.Day + "" + now.Hour + "" + now.Minute + "" + now.Second + ".dat";
 
 						if (path.Trim().EndsWith("\\"))
 						{
-							path += dbName2;
+							path += fileName;
 						}
 						else
 						{
-							path = Path.Combine(path, dbName2);
+							path = Path.Combine(path, fileName);
 						}
 
 						if (!Directory.Exists(Path.GetDirectoryName(path)))
@@ -985,7 +985,7 @@ namespace DLibM
 
 						if (File.Exists(path))
 						{
-							Console.WriteLine("File {0} exist change the name of the file!", dbName2);
+							Console.WriteLine("File {0} exist change the name of the file!", fileName);
 							return;
 						}
 					}
@@ -1185,11 +1185,11 @@ namespace DLibM
 						return;
 					}
 
-					string dbName3 = p.FetchParamValue("dbName");
-					string dbPath2 = p.FetchParamValue("dbPath");
+					string dbName = p.FetchParamValue("dbName");
+					dbPath = p.FetchParamValue("dbPath");
 					string pw = p.FetchParamValue("password");
 
-					if (!DLib.v2.DBUtils.DoesDbExists(dbPath2, dbName3))
+					if (!DLib.v2.DBUtils.DoesDbExists(dbPath, dbName))
 					{
 						Console.WriteLine("Database does not exists!");
 						return;
@@ -1197,32 +1197,32 @@ namespace DLibM
 
 					if (p.HasSimpleParam("decryptDatabase"))
 					{
-						if (!DLib.v2.DBUtils.IsDbEncrypted(dbPath2, dbName3))
+						if (!DLib.v2.DBUtils.IsDbEncrypted(dbPath, dbName))
 						{
 							Console.WriteLine("Database is not encrypted!");
 							return;
 						}
 
-						if (!DLib.v2.DBUtils.IsPasswordOK(dbPath2, dbName3, pw))
+						if (!DLib.v2.DBUtils.IsPasswordOK(dbPath, dbName, pw))
 						{
 							Console.WriteLine("The password you provided is incorrect!");
 							return;
 						}
 
-						if (DLib.v2.DBUtils.DecryptDatabase(dbPath2, dbName3, pw))
+						if (DLib.v2.DBUtils.DecryptDatabase(dbPath, dbName, pw))
 						{
 							Console.WriteLine("Database decryped successfully.");
 						}
 					}
 					else
 					{
-						if (DLib.v2.DBUtils.IsDbEncrypted(dbPath2, dbName3))
+						if (DLib.v2.DBUtils.IsDbEncrypted(dbPath, dbName))
 						{
 							Console.WriteLine("Database is arleady encrypted!");
 							return;
 						}
 
-						if (DLib.v2.DBUtils.EncryptDatabase(dbPath2, dbName3, pw))
+						if (DLib.v2.DBUtils.EncryptDatabase(dbPath, dbName, pw))
 						{
 							Console.WriteLine("Database encrypted successfully.");
 						}
@@ -1237,14 +1237,14 @@ namespace DLibM
 						return;
 					}
 
-					string dbName2 = p.FetchParamValue("dbName");
-					string dbPath3 = p.FetchParamValue("dbPath");
+					string dbName = p.FetchParamValue("dbName");
+					dbPath = p.FetchParamValue("dbPath");
 					string table = p.FetchParamValue("table");
-					DLib.v2.DBase db = DLibAPI.OpenDBase(new DLib.v2.DConnectionInfo(dbPath3, dbName2, false, ""));
+					DLib.v2.DBase db = DLibAPI.OpenDBase(new DLib.v2.DConnectionInfo(dbPath, dbName, false, ""));
 					if (db.HasTable(table))
 					{
-						DLib.v2.DTable tabl = db.GetTable(table);
-						tabl.RebuildIndex();
+						DLib.v2.DTable dbTable = db.GetTable(table);
+						dbTable.RebuildIndex();
 					}
 					else
 					{
@@ -1371,16 +1371,16 @@ namespace DLibM
 
 			if (pattern == "d")
 			{
-				return Convert.ToInt32(periodRange);
+				return periodRange;
 			}
 			else if (pattern == "w")
 			{
-				return Convert.ToInt32(periodRange) * 7;
+				return periodRange * 7;
 			}
 			else if (pattern == "m")
 			{
 				DateTime firstDate = DateTime.Now;
-				DateTime lastDate = firstDate.AddMonths(Convert.ToInt32(periodRange));
+				DateTime lastDate = firstDate.AddMonths(periodRange);
 
 				long ticks = lastDate.Ticks - firstDate.Ticks;
 				TimeSpan elapsedSpan = new TimeSpan(ticks);
