@@ -224,24 +224,24 @@ namespace DLibM
             string resErrorMessage;
 
             //Prepare a query that retrieves all records. That does not include any restrictions of any kind.
-            DQuery qPlain1 = new DQuery(sourceDB.GetTable("events"), new List<FilteringConfig.FilterLine>(), null, EvaluationPolicy.hideUnknownResultsEvaluationPolicy, QueryCompileMode.textual);
-            string idP1 = sourceDB.GetTable("events").AddQuery(qPlain1, out resErrCode, out resErrorMessage);
+            DQuery qPlainSource = new DQuery(sourceDB.GetTable("events"), new List<FilteringConfig.FilterLine>(), null, EvaluationPolicy.hideUnknownResultsEvaluationPolicy, QueryCompileMode.textual);
+            string idSource = sourceDB.GetTable("events").AddQuery(qPlainSource, out resErrCode, out resErrorMessage);
             if (resErrCode != 0)
                 throw new Exception("Error adding query for table " + sourceDB.DataPath + "::events: " + resErrorMessage);
 
             //And run it on the source table
-            sourceDB.GetTable("events").RunQuery(idP1, true);
-            long srcRecordsCount = sourceDB.GetTable("events").GetResultsCountForQuery(idP1);
+            sourceDB.GetTable("events").RunQuery(idSource, true);
+            long srcRecordsCount = sourceDB.GetTable("events").GetResultsCountForQuery(idSource);
 
             //Prepare a query that retrieves all records, but in the destination table.
             DQuery qPlainDest = new DQuery(destinationDB.GetTable("events"), new List<FilteringConfig.FilterLine>(), null, EvaluationPolicy.hideUnknownResultsEvaluationPolicy, QueryCompileMode.textual);
-            string idP2 = destinationDB.GetTable("events").AddQuery(qPlainDest, out resErrCode, out resErrorMessage);
+            string idDest = destinationDB.GetTable("events").AddQuery(qPlainDest, out resErrCode, out resErrorMessage);
             if (resErrCode != 0)
                 throw new Exception("Error adding query for table " + destinationDB.DataPath + "::events: " + resErrorMessage);
 
             //And run it on the destination table
-            destinationDB.GetTable("events").RunQuery(idP2, true);
-            long destRecordsCount = destinationDB.GetTable("events").GetResultsCountForQuery(idP2);
+            destinationDB.GetTable("events").RunQuery(idDest, true);
+            long destRecordsCount = destinationDB.GetTable("events").GetResultsCountForQuery(idDest);
 
             //append if we need it
             if (srcRecordsCount > destRecordsCount)
@@ -249,27 +249,27 @@ namespace DLibM
                 Console.WriteLine("We have {0} records to copy to destination database.", srcRecordsCount - destRecordsCount);
                 GFILog.LogInfo("We have {0} records to copy to destination database.", srcRecordsCount - destRecordsCount);
 
-                DTable destDescriptionsTable = destinationDB.GetTable("events");
-                DTableInfo destinationTableInfo = destDescriptionsTable.Info;
+                DTable destEventsTable = destinationDB.GetTable("events");
+                DTableInfo destinationTableInfo = destEventsTable.Info;
 
                 while (srcRecordsCount > destRecordsCount)
                 {
                     //Start copy of fields we need
                     long diff = Math.Min(srcRecordsCount - destRecordsCount - 1, 999);
-                    List<DRow> resDRows = sourceDB.GetTable("events").GetResultsForQuery(idP1, destRecordsCount, destRecordsCount + diff);
-                    List<DRow> newDRowsCollection = Utils.CreateNRows(resDRows.Count, destDescriptionsTable, destinationTableInfo, destDescriptionsTable.NumFixedCols);
+                    List<DRow> resDRows = sourceDB.GetTable("events").GetResultsForQuery(idSource, destRecordsCount, destRecordsCount + diff);
+                    List<DRow> newDRowsCollection = Utils.CreateNRows(resDRows.Count, destEventsTable, destinationTableInfo, destEventsTable.NumFixedCols);
                     for (int i = 0; i < resDRows.Count; i++)
                     {
-                        newDRowsCollection[i].FromDataRow(resDRows[i].ToDataRow(), destinationTableInfo, destDescriptionsTable);
+                        newDRowsCollection[i].FromDataRow(resDRows[i].ToDataRow(), destinationTableInfo, destEventsTable);
                     }
 
-                    if (!destDescriptionsTable.Insert(newDRowsCollection))
+                    if (!destEventsTable.Insert(newDRowsCollection))
                     {
                         throw new Exception("Could not insert into destination table source rows from " + destRecordsCount + " to " + (destRecordsCount + diff) + ". Check DLib log for details.");
                     }
 
                     destRecordsCount = destRecordsCount + diff + 1;
-                    destinationTableInfo = destDescriptionsTable.Info;
+                    destinationTableInfo = destEventsTable.Info;
                     Console.WriteLine("Copied {0} records.", diff + 1);
                     GFILog.LogInfo("Copied {0} records.", diff + 1);
                 }
@@ -278,8 +278,8 @@ namespace DLibM
             Console.WriteLine("Events table appended.");
             GFILog.LogInfo("Events table appended.");
 
-            sourceDB.GetTable("events").RemoveQuery(idP1);
-            destinationDB.GetTable("events").RemoveQuery(idP2);
+            sourceDB.GetTable("events").RemoveQuery(idSource);
+            destinationDB.GetTable("events").RemoveQuery(idDest);
 
             Console.WriteLine("Sync queries removed.");
             GFILog.LogInfo("Sync queries removed.");
@@ -461,23 +461,23 @@ namespace DLibM
         {
             int errorCode;
             string errMessage;
-            string descriptionsID = sourceTable.AddQuery(new DQuery(sourceTable, null, null, EvaluationPolicy.hideUnknownResultsEvaluationPolicy, QueryCompileMode.textual), out errorCode, out errMessage);
+            string queryID = sourceTable.AddQuery(new DQuery(sourceTable, null, null, EvaluationPolicy.hideUnknownResultsEvaluationPolicy, QueryCompileMode.textual), out errorCode, out errMessage);
             if (errorCode == 0)
             {
-                sourceTable.RunQuery(descriptionsID, true);
-                long descCount = sourceTable.GetResultsCountForQuery(descriptionsID);
+                sourceTable.RunQuery(queryID, true);
+                long descCount = sourceTable.GetResultsCountForQuery(queryID);
                 if (descCount < 0)
                 {
                     throw new Exception("Error querying table " + sourceTable.DBase.DataPath + "::" + sourceTable.Name + " record count. Error code: " + descCount);
                 }
 
-                List<DRow> sourceRows = descCount > 0 ? sourceTable.GetResultsForQuery(descriptionsID, 0, (descCount - 1)) : new List<DRow>();
+                List<DRow> sourceRows = descCount > 0 ? sourceTable.GetResultsForQuery(queryID, 0, (descCount - 1)) : new List<DRow>();
                 if (sourceRows == null)
                 {
                     throw new Exception("No records could be fetched for table " + sourceTable.DBase.DataPath + "::" + sourceTable.Name);
                 }
 
-                sourceTable.RemoveQuery(descriptionsID);
+                sourceTable.RemoveQuery(queryID);
                 Console.WriteLine("Source descriptions query removed.");
                 GFILog.LogInfo("Source descriptions query removed.");
 
@@ -574,8 +574,7 @@ namespace DLibM
                 List<byte[]> lst = new List<byte[]>(keyColumnNames.Count);
                 foreach (var idx in indexList)
                 {
-                    int locIdx = idx;
-                    lst.Add(row.GetValue((Int16)locIdx));
+                    lst.Add(row.GetValue(idx));
                 }
 
                 destKeys.Add(lst);
@@ -601,8 +600,7 @@ namespace DLibM
                 List<byte[]> lst = new List<byte[]>(keyColumnNames.Count);
                 foreach (var idx in indexListSrc)
                 {
-                    int locIdx = idx;
-                    lst.Add(sourceRows[rows].GetValue((Int16)locIdx));
+                    lst.Add(sourceRows[rows].GetValue(idx));
                 }
 
                 if (destKeys.Contains(lst))
@@ -667,7 +665,7 @@ namespace DLibM
                 double iters = ((double)resRecordsOut / (double)rowsIncr);
                 iters = Math.Ceiling(iters);
                 progressPerIter = 80 / iters;
-                int photoProgress = 0;
+                int integerProgress = 0;
 
 
                 DTableInfo sourceTableInfo = sourceTable.Info;
@@ -689,7 +687,7 @@ namespace DLibM
                     //create destination records
                     int nRows = (int)(localEnd - start + 1);
                     
-                    List<DRow> insertCollection = Utils.CreateNRows((int)(localEnd - start + 1), destinationTable, 
+                    List<DRow> insertCollection = Utils.CreateNRows(nRows, destinationTable, 
                         destinationTable.Info, destinationTable.NumFixedCols);
 
                     //Fill fixed
@@ -737,8 +735,8 @@ namespace DLibM
 
                     //Update Progress:
                     floatingProgress += progressPerIter;
-                    photoProgress = (Int32)Math.Floor(floatingProgress);
-                    DLibMUtils.DisplayProgressInfo(6, 5, 20 + photoProgress, "Append records!", string.Format("Appended records from {0} to {1}.", start, localEnd));
+                    integerProgress = (Int32)Math.Floor(floatingProgress);
+                    DLibMUtils.DisplayProgressInfo(6, 5, 20 + integerProgress, "Append records!", string.Format("Appended records from {0} to {1}.", start, localEnd));
                     Console.WriteLine("Appended records from {0} to {1}.", start, localEnd);
                     GFILog.LogInfo("Appending records from {0} to {1}.", start, localEnd);
 
