@@ -743,10 +743,10 @@ namespace DLibM
                                 if (value.ToString() == "")
                                     value = "0";
 
-                                byte valVal;
-                                bool parseSuccess = byte.TryParse(value.ToString(), out valVal);
+                                byte parsedByte;
+                                bool parseSuccess = byte.TryParse(value.ToString(), out parsedByte);
                                 if (parseSuccess)
-                                    rows[pos].SetValue(standardColumnName, ByteConverter.ToByteArray(valVal));
+                                    rows[pos].SetValue(standardColumnName, ByteConverter.ToByteArray(parsedByte));
                             }
                             else
                             {
@@ -757,17 +757,17 @@ namespace DLibM
                         {
                             if (value is String)
                             {
-                                long parsedInt;
-                                bool parseSuccess = long.TryParse(value.ToString(), out parsedInt);
+                                long parsedLong;
+                                bool parseSuccess = long.TryParse(value.ToString(), out parsedLong);
                                 if (parseSuccess)
-                                    rows[pos].SetValue(standardColumnName, ByteConverter.ToByteArray(parsedInt));
+                                    rows[pos].SetValue(standardColumnName, ByteConverter.ToByteArray(parsedLong));
                             }
                             else
                             {
-                                long valVal;
-                                bool parseSuccess = long.TryParse(value.ToString(), out valVal);
+                                long parsedLong;
+                                bool parseSuccess = long.TryParse(value.ToString(), out parsedLong);
                                 if (parseSuccess)
-                                    rows[pos].SetValue(standardColumnName, ByteConverter.ToByteArray(valVal));
+                                    rows[pos].SetValue(standardColumnName, ByteConverter.ToByteArray(parsedLong));
                             }
                         }
 
@@ -798,7 +798,7 @@ namespace DLibM
 
             var w3cColumns = new List<string>();
             var currentColname = string.Empty;
-            var doTheThing = false;
+            var hasW3celfInfo = false;
 
             try
             {
@@ -820,7 +820,7 @@ namespace DLibM
                                 w3cColumns.Add("version~;~" + m_w3celfs[value.ToString()].Version);
                                 w3cColumns.Add("software~;~" + m_w3celfs[value.ToString()].Software);
                                 w3cColumns.Add("file name~;~" + m_w3celfs[value.ToString()].FileName);
-                                doTheThing = true;
+                                hasW3celfInfo = true;
                             }
                         }
 
@@ -830,10 +830,10 @@ namespace DLibM
                         {
                             if (value is String)
                             {
-                                long valVal;
-                                bool parseSuccess = long.TryParse((string)value, out valVal);
+                                long parsedLong;
+                                bool parseSuccess = long.TryParse((string)value, out parsedLong);
                                 if (parseSuccess)
-                                    rows[pos].SetValue(m_nameMap[column.ColumnName], ByteConverter.ToByteArray(valVal));
+                                    rows[pos].SetValue(m_nameMap[column.ColumnName], ByteConverter.ToByteArray(parsedLong));
                             }
                             else
                                 rows[pos].SetValue(m_nameMap[column.ColumnName], ByteConverter.ToByteArray(((Int64)value)));
@@ -853,7 +853,7 @@ namespace DLibM
                     }
                 }
 
-                if (doTheThing)
+                if (hasW3celfInfo)
                     ProcessStandardColumnsFromList(ref rows, ref w3cColumns, table, pos, true);
             }
             catch (Exception e)
@@ -907,8 +907,8 @@ namespace DLibM
 
                 // add field to Ext tags                
 
-                var rowNo = count < 10 ? "field 0" : "field ";
-                var tagAdded = TryAddItemToDRow(ref rowsToInsert, pos, rowNo + count, ref value);
+                var fieldPrefix = count < 10 ? "field 0" : "field ";
+                var tagAdded = TryAddItemToDRow(ref rowsToInsert, pos, fieldPrefix + count, ref value);
 
                 if (tagAdded)
                     count++;
@@ -963,8 +963,8 @@ namespace DLibM
             GFILog.GFILog.LogInfo("Started importing application events.");
             try
             {
-                int num = GetRowCount(conn, "application_events");
-                if (num != 0)
+                int totalRecords = GetRowCount(conn, "application_events");
+                if (totalRecords != 0)
                 {
                     var temp = new List<DRow>();
                     var coll = GetColumns(m_connection, "application_events");
@@ -1005,14 +1005,14 @@ namespace DLibM
 
                             if (i % m_maxrecords == 0)
                             {
-                                FillTable(table, temp, i, num, false);
+                                FillTable(table, temp, i, totalRecords, false);
                                 temp.Clear();
                             }
                         }
 
                         if(temp.Count > 0)
                         {
-                            FillTable(table, temp, i, num, false);
+                            FillTable(table, temp, i, totalRecords, false);
                         }
                         conn.Close();
                     }
@@ -1033,14 +1033,14 @@ namespace DLibM
 
                             if (i % m_maxrecords == 0)
                             {
-                                FillTable(table, temp, i, num, false);
+                                FillTable(table, temp, i, totalRecords, false);
                                 temp.Clear();
                             }
                         }
 
                         if (temp.Count > 0)
                         {
-                            FillTable(table, temp, i, num, false);
+                            FillTable(table, temp, i, totalRecords, false);
                         }
                         conn.Close();
                     }
@@ -1065,8 +1065,8 @@ namespace DLibM
             GFILog.GFILog.LogInfo("Started importing custom logs.");
             try
             {
-                int num = GetRowCount(conn, "custom_logs");
-                if (num != 0)
+                int totalRecords = GetRowCount(conn, "custom_logs");
+                if (totalRecords != 0)
                 {
                     DataColumnCollection coll = GetColumns(conn, "custom_logs");
                     DataColumnCollection collNames = GetAllColumns(conn, "custom_logs");
@@ -1107,14 +1107,14 @@ namespace DLibM
 
                             if (i % m_maxrecords == 0)
                             {
-                                FillTable(table, temp, i, num, false);
+                                FillTable(table, temp, i, totalRecords, false);
                                 temp.Clear();
                             }
                         }
 
                         if (temp.Count > 0)
                         {
-                            FillTable(table, temp, i, num, false);
+                            FillTable(table, temp, i, totalRecords, false);
                         }
                         conn.Close();
                     }
@@ -1136,14 +1136,14 @@ namespace DLibM
 
                             if (i % m_maxrecords == 0)
                             {
-                                FillTable(table, temp, i, num, false);
+                                FillTable(table, temp, i, totalRecords, false);
                                 temp.Clear();
                             }
                         }
 
                         if (temp.Count > 0)
                         {
-                            FillTable(table, temp, i, num, false);
+                            FillTable(table, temp, i, totalRecords, false);
                         }
                         conn.Close();
                     }
@@ -1169,8 +1169,8 @@ namespace DLibM
             GFILog.GFILog.LogInfo("Started importing directory events.");
             try
             {
-                int num = GetRowCount(conn, "directory_events");
-                if (num != 0)
+                int totalRecords = GetRowCount(conn, "directory_events");
+                if (totalRecords != 0)
                 {
                     DataColumnCollection coll = GetColumns(conn, "directory_events");
                     DataColumnCollection collNames = GetAllColumns(conn, "directory_events");
@@ -1210,14 +1210,14 @@ namespace DLibM
 
                             if (i % m_maxrecords == 0)
                             {
-                                FillTable(table, temp, i, num, false);
+                                FillTable(table, temp, i, totalRecords, false);
                                 temp.Clear();
                             }
                         }
 
                         if (temp.Count > 0)
                         {
-                            FillTable(table, temp, i, num, false);
+                            FillTable(table, temp, i, totalRecords, false);
                         }
                         conn.Close();
                     }
@@ -1239,14 +1239,14 @@ namespace DLibM
 
                             if (i % m_maxrecords == 0)
                             {
-                                FillTable(table, temp, i, num, false);
+                                FillTable(table, temp, i, totalRecords, false);
                                 temp.Clear();
                             }
                         }
 
                         if (temp.Count > 0)
                         {
-                            FillTable(table, temp, i, num, false);
+                            FillTable(table, temp, i, totalRecords, false);
                         }
                         conn.Close();
                     }
@@ -1272,8 +1272,8 @@ namespace DLibM
             GFILog.GFILog.LogInfo("Started importing DNS events.");
             try
             {
-                int num = GetRowCount(conn, "dns_events");
-                if (num != 0)
+                int totalRecords = GetRowCount(conn, "dns_events");
+                if (totalRecords != 0)
                 {
                     DataColumnCollection coll = GetColumns(conn, "dns_events");
                     DataColumnCollection collNames = GetAllColumns(conn, "dns_events");
@@ -1313,14 +1313,14 @@ namespace DLibM
 
                             if (i % m_maxrecords == 0)
                             {
-                                FillTable(table, temp, i, num, false);
+                                FillTable(table, temp, i, totalRecords, false);
                                 temp.Clear();
                             }
                         }
 
                         if (temp.Count > 0)
                         {
-                            FillTable(table, temp, i, num, false);
+                            FillTable(table, temp, i, totalRecords, false);
                         }
                         conn.Close();
                     }
@@ -1342,14 +1342,14 @@ namespace DLibM
 
                             if (i % m_maxrecords == 0)
                             {
-                                FillTable(table, temp, i, num, false);
+                                FillTable(table, temp, i, totalRecords, false);
                                 temp.Clear();
                             }
                         }
 
                         if (temp.Count > 0)
                         {
-                            FillTable(table, temp, i, num, false);
+                            FillTable(table, temp, i, totalRecords, false);
                         }
                         conn.Close();
                     }
@@ -1375,8 +1375,8 @@ namespace DLibM
             GFILog.GFILog.LogInfo("Started importing security events.");
             try
             {
-                int num = GetRowCount(conn, "events");
-                if (num != 0)
+                int totalRecords = GetRowCount(conn, "events");
+                if (totalRecords != 0)
                 {
                     DataColumnCollection coll = GetColumns(conn, "events");
                     DataColumnCollection collNames = GetAllColumns(conn, "events");
@@ -1418,14 +1418,14 @@ namespace DLibM
 
                             if (i % m_maxrecords == 0)
                             {
-                                FillTable(table, temp, i, num, false);
+                                FillTable(table, temp, i, totalRecords, false);
                                 temp.Clear();
                             }
                         }
 
                         if (temp.Count > 0)
                         {
-                            FillTable(table, temp, i, num, false);
+                            FillTable(table, temp, i, totalRecords, false);
                         }
                         conn.Close();
                     }
@@ -1447,14 +1447,14 @@ namespace DLibM
 
                             if (i % m_maxrecords == 0)
                             {
-                                FillTable(table, temp, i, num, false);
+                                FillTable(table, temp, i, totalRecords, false);
                                 temp.Clear();
                             }
                         }
 
                         if (temp.Count > 0)
                         {
-                            FillTable(table, temp, i, num, false);
+                            FillTable(table, temp, i, totalRecords, false);
                         }
                         conn.Close();
                     }
@@ -1480,8 +1480,8 @@ namespace DLibM
             GFILog.GFILog.LogInfo("Started importing file replication events events.");
             try
             {
-                int num = GetRowCount(conn, "file_replication_events");
-                if (num != 0)
+                int totalRecords = GetRowCount(conn, "file_replication_events");
+                if (totalRecords != 0)
                 {
                     DataColumnCollection coll = GetColumns(conn, "file_replication_events");
                     DataColumnCollection collNames = GetAllColumns(conn, "file_replication_events");
@@ -1522,14 +1522,14 @@ namespace DLibM
 
                             if (i % m_maxrecords == 0)
                             {
-                                FillTable(table, temp, i, num, false);
+                                FillTable(table, temp, i, totalRecords, false);
                                 temp.Clear();
                             }
                         }
 
                         if (temp.Count > 0)
                         {
-                            FillTable(table, temp, i, num, false);
+                            FillTable(table, temp, i, totalRecords, false);
                         }
                         conn.Close();
                     }
@@ -1551,14 +1551,14 @@ namespace DLibM
 
                             if (i % m_maxrecords == 0)
                             {
-                                FillTable(table, temp, i, num, false);
+                                FillTable(table, temp, i, totalRecords, false);
                                 temp.Clear();
                             }
                         }
 
                         if (temp.Count > 0)
                         {
-                            FillTable(table, temp, i, num, false);
+                            FillTable(table, temp, i, totalRecords, false);
                         }
                         conn.Close();
                     }
@@ -1585,8 +1585,8 @@ namespace DLibM
             GFILog.GFILog.LogInfo("Started importing oracle audits.");
             try
             {
-                int num = GetRowCount(conn, "oracle_audit");
-                if (num != 0)
+                int totalRecords = GetRowCount(conn, "oracle_audit");
+                if (totalRecords != 0)
                 {
                     DataColumnCollection coll = GetColumns(conn, "oracle_audit");
 
@@ -1660,14 +1660,14 @@ namespace DLibM
                                    
                             if (i % m_maxrecords == 0)
                             {
-                                FillTable(table, temp, i, num, false);
+                                FillTable(table, temp, i, totalRecords, false);
                                 temp.Clear();
                             }
                         }
 
                         if (temp.Count > 0)
                         {
-                            FillTable(table, temp, i, num, false);
+                            FillTable(table, temp, i, totalRecords, false);
                         }
                         conn.Close();
                     }
@@ -1693,14 +1693,14 @@ namespace DLibM
 
                             if (i % m_maxrecords == 0)
                             {
-                                FillTable(table, temp, i, num, false);
+                                FillTable(table, temp, i, totalRecords, false);
                                 temp.Clear();
                             }
                         }
 
                         if (temp.Count > 0)
                         {
-                            FillTable(table, temp, i, num, false);
+                            FillTable(table, temp, i, totalRecords, false);
                         }
                         conn.Close();
                     }
@@ -1726,8 +1726,8 @@ namespace DLibM
             GFILog.GFILog.LogInfo("Started importing SNMP traps.");
             try
             {
-                int num = GetRowCount(conn, "snmp_traps");
-                if (num != 0)
+                int totalRecords = GetRowCount(conn, "snmp_traps");
+                if (totalRecords != 0)
                 {
                     DataColumnCollection coll = GetColumns(conn, "snmp_traps");
 
@@ -1754,14 +1754,14 @@ namespace DLibM
 
                         if (i % m_maxrecords == 0)
                         {
-                            FillTable(table, temp, i, num, false);
+                            FillTable(table, temp, i, totalRecords, false);
                             temp.Clear();
                         }
                     }
 
                     if (temp.Count > 0)
                     {
-                        FillTable(table, temp, i, num, false);
+                        FillTable(table, temp, i, totalRecords, false);
                     }
                     conn.Close();
                 }
@@ -1785,8 +1785,8 @@ namespace DLibM
             GFILog.GFILog.LogInfo("Started importing sql audits.");
             try
             {
-                int num = GetRowCount(conn, "sql_server_audit");
-                if (num != 0)
+                int totalRecords = GetRowCount(conn, "sql_server_audit");
+                if (totalRecords != 0)
                 {
                     DataColumnCollection coll = GetColumns(conn, "sql_server_audit");
                     DataColumnCollection collNames = GetAllColumns(conn, "sql_server_audit");
@@ -1825,14 +1825,14 @@ namespace DLibM
 
                             if (i % m_maxrecords == 0)
                             {
-                                FillTable(table, temp, i, num, false);
+                                FillTable(table, temp, i, totalRecords, false);
                                 temp.Clear();
                             }
                         }
 
                         if (temp.Count > 0)
                         {
-                            FillTable(table, temp, i, num, false);
+                            FillTable(table, temp, i, totalRecords, false);
                         }
                         conn.Close();
                     }
@@ -1851,14 +1851,14 @@ namespace DLibM
 
                             if (i % m_maxrecords == 0)
                             {
-                                FillTable(table, temp, i, num, false);
+                                FillTable(table, temp, i, totalRecords, false);
                                 temp.Clear();
                             }
                         }
 
                         if (temp.Count > 0)
                         {
-                            FillTable(table, temp, i, num, false);
+                            FillTable(table, temp, i, totalRecords, false);
                         }
                         conn.Close();
                     }
@@ -1884,8 +1884,8 @@ namespace DLibM
             GFILog.GFILog.LogInfo("Started importing syslogs.");
             try
             {
-                int num = GetRowCount(conn, "syslog_messages");
-                if (num != 0)
+                int totalRecords = GetRowCount(conn, "syslog_messages");
+                if (totalRecords != 0)
                 {
                     DataColumnCollection coll = GetColumns(conn, "syslog_messages");
 
@@ -1911,14 +1911,14 @@ namespace DLibM
 
                         if (i % m_maxrecords == 0)
                         {
-                            FillTable(table, temp, i, num, false);
+                            FillTable(table, temp, i, totalRecords, false);
                             temp.Clear();
                         }
                     }
 
                     if (temp.Count > 0)
                     {
-                        FillTable(table, temp, i, num, false);
+                        FillTable(table, temp, i, totalRecords, false);
                     }
                     conn.Close();
                 }
@@ -1943,8 +1943,8 @@ namespace DLibM
             GFILog.GFILog.LogInfo("Started importing system events.");
             try
             {
-                int num = GetRowCount(conn, "system_events");
-                if (num != 0)
+                int totalRecords = GetRowCount(conn, "system_events");
+                if (totalRecords != 0)
                 {
                     DataColumnCollection coll = GetColumns(conn, "system_events");
                     DataColumnCollection collNames = GetAllColumns(conn, "system_events");
@@ -1986,14 +1986,14 @@ namespace DLibM
 
                             if (i % m_maxrecords == 0)
                             {
-                                FillTable(table, temp, i, num, false);
+                                FillTable(table, temp, i, totalRecords, false);
                                 temp.Clear();
                             }
                         }
 
                         if (temp.Count > 0)
                         {
-                            FillTable(table, temp, i, num, false);
+                            FillTable(table, temp, i, totalRecords, false);
                         }
                         conn.Close();
                     }
@@ -2015,14 +2015,14 @@ namespace DLibM
 
                             if (i % m_maxrecords == 0)
                             {
-                                FillTable(table, temp, i, num, false);
+                                FillTable(table, temp, i, totalRecords, false);
                                 temp.Clear();
                             }
                         }
 
                         if (temp.Count > 0)
                         {
-                            FillTable(table, temp, i, num, false);
+                            FillTable(table, temp, i, totalRecords, false);
                         }
                         conn.Close();
                     }
@@ -2048,16 +2048,16 @@ namespace DLibM
             try
             {
                 var w3cFields = new List<List<string>>();
-                var w3cFieldss = new List<string>();
+                var rowFields = new List<string>();
 
                 string[] strData = new string[2];
                 var convertList = string.Empty;
                 var w3cId = string.Empty;
                 const string pattern = @"~;~";
 
-                var num = GetRowCount(conn, "w3celfs");
+                var totalRecords = GetRowCount(conn, "w3celfs");
 
-                if (num != 0)
+                if (totalRecords != 0)
                 {
                     var coll = GetColumns(conn, "w3celfs");
                     var collNames = GetAllColumns(conn, "w3celfs");
@@ -2072,10 +2072,10 @@ namespace DLibM
 
                     while (reader.Read())
                     {
-                        w3cFieldss = new List<string>();
+                        rowFields = new List<string>();
                         foreach (DataColumn nameOfColumn in collNames)
-                            w3cFieldss.Add(nameOfColumn.ColumnName.ToLowerInvariant() + "~;~" + reader[nameOfColumn.ColumnName]);
-                        w3cFields.Add(w3cFieldss);
+                            rowFields.Add(nameOfColumn.ColumnName.ToLowerInvariant() + "~;~" + reader[nameOfColumn.ColumnName]);
+                        w3cFields.Add(rowFields);
                     }
 
                     conn.Close();
@@ -2181,8 +2181,8 @@ namespace DLibM
             GFILog.GFILog.LogInfo("Started importing text logs.");
             try
             {
-                int num = GetRowCount(conn, "w3celf_entries");
-                if (num != 0)
+                int totalRecords = GetRowCount(conn, "w3celf_entries");
+                if (totalRecords != 0)
                 {
                     DataColumnCollection coll = GetColumns(conn, "w3celf_entries");
 
@@ -2209,14 +2209,14 @@ namespace DLibM
 
                         if (i % m_maxrecords == 0)
                         {
-                            FillTable(table, temp, i, num, false);
+                            FillTable(table, temp, i, totalRecords, false);
                             temp.Clear();
                         }
                     }
 
                     if (temp.Count > 0)
                     {
-                        FillTable(table, temp, i, num, false);
+                        FillTable(table, temp, i, totalRecords, false);
                     }
                     conn.Close();
                 }
@@ -2437,7 +2437,7 @@ namespace DLibM
             var temp = new List<DRow>();
             var isAnonymized = false;
             var isNotSecurity = true;
-            string value = string.Empty;
+            string logName = string.Empty;
             string nameOfColumn = string.Empty;
             string standardColumnName = string.Empty;
 
@@ -2473,9 +2473,9 @@ namespace DLibM
                     isNotSecurity = true;
                     isAnonymized = false;
 
-                    value = ByteConverter.ToString(row.Values[logNameNo]);
+                    logName = ByteConverter.ToString(row.Values[logNameNo]);
 
-                    if(value.ToLowerInvariant() == "security")
+                    if(logName.ToLowerInvariant() == "security")
                         isNotSecurity = false;
 
                     if (m_Anonymized)
@@ -2517,21 +2517,21 @@ namespace DLibM
                                     tempLine.SetValue(standardColumnName, ByteConverter.ToByteArray((int)ByteConverter.ToByte(valToMove)));
                                     break;
                                 case "isadmin":
-                                    string xValue = string.Empty;
-                                    xValue = ByteConverter.ToString(valToMove);
+                                    string isAdminText = string.Empty;
+                                    isAdminText = ByteConverter.ToString(valToMove);
 
-                                    if (xValue == "" || xValue == "0")
+                                    if (isAdminText == "" || isAdminText == "0")
                                     {
-                                        xValue = "0";
+                                        isAdminText = "0";
                                     }
                                     else
                                     {
-                                        xValue = "1";
+                                        isAdminText = "1";
                                     }
 
-                                    bool success = byte.TryParse(xValue, out byte valVal);
+                                    bool success = byte.TryParse(isAdminText, out byte isAdmin);
                                     if (success)
-                                        tempLine.SetValue(standardColumnName, ByteConverter.ToByteArray(valVal));
+                                        tempLine.SetValue(standardColumnName, ByteConverter.ToByteArray(isAdmin));
                                     break;
                                 default:
 
@@ -2539,13 +2539,13 @@ namespace DLibM
                                     {
                                         if (m_evtFieldsAnonymized.Contains(standardColumnName))
                                         {
-                                            string value2 = string.Empty;
+                                            string decryptedValue = string.Empty;
 
-                                            value2 = ByteConverter.ToString(valToMove);
+                                            decryptedValue = ByteConverter.ToString(valToMove);
 
-                                            value2 = EncryptionApi.DecryptStringForAnon(value2);
+                                            decryptedValue = EncryptionApi.DecryptStringForAnon(decryptedValue);
 
-                                            tempLine.SetValue(standardColumnName, value2);
+                                            tempLine.SetValue(standardColumnName, decryptedValue);
                                         }
                                         else
                                         {
@@ -2578,16 +2578,16 @@ namespace DLibM
                                 string hash = tags.Substring(0, tags.IndexOf('@'));  // Gets the hash between @ and @
                                 tags = tags.Remove(0, tags.IndexOf('@') + 1);
 
-                                string value2 = tags.Substring(0, tags.IndexOf("~" + hash + "~%")); // Gets value before ~hash~%
+                                string tagValue = tags.Substring(0, tags.IndexOf("~" + hash + "~%")); // Gets value before ~hash~%
                                 tags = tags.Remove(0, tags.IndexOf("~" + hash + "~%") + 1 + hash.Length + 1 + 1); // Removes ~hash~%
 
                                 if (m_hashMap.ContainsKey(hash))
-                                    TryAddItemToDRow(tempLine, m_hashMap[hash], value2);
+                                    TryAddItemToDRow(tempLine, m_hashMap[hash], tagValue);
 
                                 if (isNotSecurity)
                                 {
-                                    var rowNo = extraFieldCounter < 10 ? "field 0" : "field ";
-                                    var tagAdded = TryAddItemToDRow(tempLine, rowNo + extraFieldCounter, value2);
+                                    var fieldPrefix = extraFieldCounter < 10 ? "field 0" : "field ";
+                                    var tagAdded = TryAddItemToDRow(tempLine, fieldPrefix + extraFieldCounter, tagValue);
 
                                     if (tagAdded)
                                         extraFieldCounter++;
@@ -2619,7 +2619,7 @@ namespace DLibM
                                     {
                                         if ((string)m_sysTagMap[dLibMapIndex] == "computer")
                                         {
-                                            if (currentTag.ToLowerInvariant() == value.ToLowerInvariant()) // Let's change the value_1
+                                            if (currentTag.ToLowerInvariant() == logName.ToLowerInvariant()) // Let's change the value_1
                                             {
                                                 subStitute = true;
                                                 var col = GetColumnNumber("monitored machine");
@@ -2720,21 +2720,21 @@ namespace DLibM
                                 tempLine.SetValue(standardColumnName, ByteConverter.ToByteArray((int)ByteConverter.ToByte(valToMove)));
                                 break;
                             case "isadmin":
-                                string xValue = string.Empty;
-                                xValue = ByteConverter.ToString(valToMove);
+                                string isAdminText = string.Empty;
+                                isAdminText = ByteConverter.ToString(valToMove);
 
-                                if (xValue == "" || xValue == "0")
+                                if (isAdminText == "" || isAdminText == "0")
                                 {
-                                    xValue = "0";
+                                    isAdminText = "0";
                                 }
                                 else
                                 {
-                                    xValue = "1";
+                                    isAdminText = "1";
                                 }
 
-                                bool success = byte.TryParse(xValue, out byte valVal);
+                                bool success = byte.TryParse(isAdminText, out byte isAdmin);
                                 if (success)
-                                    tempLine.SetValue(standardColumnName, ByteConverter.ToByteArray(valVal));
+                                    tempLine.SetValue(standardColumnName, ByteConverter.ToByteArray(isAdmin));
                                 break;
                             default:
                                 tempLine.SetValue(standardColumnName, valToMove);
@@ -2828,21 +2828,21 @@ namespace DLibM
                                     tempLine.SetValue(standardColumnName, ByteConverter.ToByteArray((int)ByteConverter.ToByte(valToMove)));
                                     break;
                                 case "isadmin":
-                                    string xValue = string.Empty;
-                                    xValue = ByteConverter.ToString(valToMove);
+                                    string isAdminText = string.Empty;
+                                    isAdminText = ByteConverter.ToString(valToMove);
 
-                                    if (xValue == "" || xValue == "0")
+                                    if (isAdminText == "" || isAdminText == "0")
                                     {
-                                        xValue = "0";
+                                        isAdminText = "0";
                                     }
                                     else
                                     {
-                                        xValue = "1";
+                                        isAdminText = "1";
                                     }
 
-                                    bool success = byte.TryParse(xValue, out byte valVal);
+                                    bool success = byte.TryParse(isAdminText, out byte isAdmin);
                                     if (success)
-                                        tempLine.SetValue(standardColumnName, ByteConverter.ToByteArray(valVal));
+                                        tempLine.SetValue(standardColumnName, ByteConverter.ToByteArray(isAdmin));
                                     break;
                                 default:
                                     tempLine.SetValue(standardColumnName, valToMove);
@@ -2919,21 +2919,21 @@ namespace DLibM
                                 tempLine.SetValue(standardColumnName, ByteConverter.ToByteArray((int)ByteConverter.ToByte(valToMove)));
                                 break;
                             case "isadmin":
-                                string xValue = string.Empty;
-                                xValue = ByteConverter.ToString(valToMove);
+                                string isAdminText = string.Empty;
+                                isAdminText = ByteConverter.ToString(valToMove);
 
-                                if (xValue == "" || xValue == "0")
+                                if (isAdminText == "" || isAdminText == "0")
                                 {
-                                    xValue = "0";
+                                    isAdminText = "0";
                                 }
                                 else
                                 {
-                                    xValue = "1";
+                                    isAdminText = "1";
                                 }
 
-                                bool success = byte.TryParse(xValue, out byte valVal);
+                                bool success = byte.TryParse(isAdminText, out byte isAdmin);
                                 if (success)
-                                    tempLine.SetValue(standardColumnName, ByteConverter.ToByteArray(valVal));
+                                    tempLine.SetValue(standardColumnName, ByteConverter.ToByteArray(isAdmin));
                                 break;
                             case "trap data":
                                 tempLine.SetValue(standardColumnName, ConvertTrapDataFormat(ByteConverter.ToString(valToMove)));
@@ -3025,21 +3025,21 @@ namespace DLibM
                                     break;
 
                                 case "isadmin":
-                                    string xValue = string.Empty;
-                                    xValue = ByteConverter.ToString(valToMove);
+                                    string isAdminText = string.Empty;
+                                    isAdminText = ByteConverter.ToString(valToMove);
 
-                                    if (xValue == "" || xValue == "0")
+                                    if (isAdminText == "" || isAdminText == "0")
                                     {
-                                        xValue = "0";
+                                        isAdminText = "0";
                                     }
                                     else
                                     {
-                                        xValue = "1";
+                                        isAdminText = "1";
                                     }
 
-                                    bool success = byte.TryParse(xValue, out byte valVal);
+                                    bool success = byte.TryParse(isAdminText, out byte isAdmin);
                                     if (success)
-                                        tempLine.SetValue(standardColumnName, ByteConverter.ToByteArray(valVal));
+                                        tempLine.SetValue(standardColumnName, ByteConverter.ToByteArray(isAdmin));
                                     break;
 
                                 case "logoff lread":
@@ -3062,22 +3062,22 @@ namespace DLibM
                                     break;
 
                                 case "duration":
-                                    var tVal = ByteConverter.ToInt32(valToMove);
-                                    bool success2 = long.TryParse(tVal.ToString(), out long valVal2);
-                                    if (success2)
-                                        tempLine.SetValue(standardColumnName, ByteConverter.ToByteArray(valVal2));
+                                    var duration = ByteConverter.ToInt32(valToMove);
+                                    bool durationParsed = long.TryParse(duration.ToString(), out long durationValue);
+                                    if (durationParsed)
+                                        tempLine.SetValue(standardColumnName, ByteConverter.ToByteArray(durationValue));
                                     break;
                                 case "database id":
                                     var dBaseId = ByteConverter.ToInt32(valToMove);
-                                    bool success3 = long.TryParse(dBaseId.ToString(), out long valVal3);
-                                    if (success3)
-                                        tempLine.SetValue(standardColumnName, ByteConverter.ToByteArray(valVal3));
+                                    bool databaseIdParsed = long.TryParse(dBaseId.ToString(), out long databaseIdValue);
+                                    if (databaseIdParsed)
+                                        tempLine.SetValue(standardColumnName, ByteConverter.ToByteArray(databaseIdValue));
                                     break;
                                 case "transaction id":
                                     var tranId = ByteConverter.ToInt32(valToMove);
-                                    bool success4 = long.TryParse(tranId.ToString(), out long valVal4);
-                                    if (success4)
-                                        tempLine.SetValue(standardColumnName, ByteConverter.ToByteArray(valVal4));
+                                    bool transactionIdParsed = long.TryParse(tranId.ToString(), out long transactionIdValue);
+                                    if (transactionIdParsed)
+                                        tempLine.SetValue(standardColumnName, ByteConverter.ToByteArray(transactionIdValue));
                                     break;
 
                                 default:
@@ -3086,13 +3086,13 @@ namespace DLibM
                                     {
                                         if (m_oracleFieldsAnonymized.Contains(standardColumnName))
                                         {
-                                            string value2 = string.Empty;
+                                            string decryptedValue = string.Empty;
 
-                                            value2 = ByteConverter.ToString(valToMove);
+                                            decryptedValue = ByteConverter.ToString(valToMove);
 
-                                            value2 = EncryptionApi.DecryptStringForAnon(value2);
+                                            decryptedValue = EncryptionApi.DecryptStringForAnon(decryptedValue);
 
-                                            tempLine.SetValue(standardColumnName, value2);
+                                            tempLine.SetValue(standardColumnName, decryptedValue);
                                         }
                                         else
                                         {
@@ -3225,40 +3225,40 @@ namespace DLibM
                                         tempLine.SetValue(m_sqlLegacyNameMap[nameOfColumn], valToMove);
                                         break;
                                     case "isadmin":
-                                        string xValue = string.Empty;
-                                        xValue = ByteConverter.ToString(valToMove);
+                                        string isAdminText = string.Empty;
+                                        isAdminText = ByteConverter.ToString(valToMove);
 
-                                        if (xValue == "" || xValue == "0")
+                                        if (isAdminText == "" || isAdminText == "0")
                                         {
-                                            xValue = "0";
+                                            isAdminText = "0";
                                         }
                                         else
                                         {
-                                            xValue = "1";
+                                            isAdminText = "1";
                                         }
 
-                                        bool success = byte.TryParse(xValue, out byte valVal);
+                                        bool success = byte.TryParse(isAdminText, out byte isAdmin);
                                         if (success)
-                                            tempLine.SetValue(standardColumnName, ByteConverter.ToByteArray(valVal));
+                                            tempLine.SetValue(standardColumnName, ByteConverter.ToByteArray(isAdmin));
                                         break;
 
                                     case "duration":
-                                        var v = ByteConverter.ToInt32(valToMove);
-                                        bool successV = long.TryParse(v.ToString(), out long valvalVal);
-                                        if (successV)
-                                            tempLine.SetValue(standardColumnName, ByteConverter.ToByteArray(valvalVal));
+                                        var duration = ByteConverter.ToInt32(valToMove);
+                                        bool durationParsed = long.TryParse(duration.ToString(), out long durationValue);
+                                        if (durationParsed)
+                                            tempLine.SetValue(standardColumnName, ByteConverter.ToByteArray(durationValue));
                                         break;
                                     case "database id":
-                                        var valValTodLib = ByteConverter.ToInt32(valToMove);
-                                        bool success2 = long.TryParse(valValTodLib.ToString(), out long valVal2);
-                                        if (success2)
-                                            tempLine.SetValue(standardColumnName, ByteConverter.ToByteArray(valVal2));
+                                        var dBaseId = ByteConverter.ToInt32(valToMove);
+                                        bool databaseIdParsed = long.TryParse(dBaseId.ToString(), out long databaseIdValue);
+                                        if (databaseIdParsed)
+                                            tempLine.SetValue(standardColumnName, ByteConverter.ToByteArray(databaseIdValue));
                                         break;                                    
                                     case "transaction id":
                                         var tranId = ByteConverter.ToInt32(valToMove);
-                                        bool success3 = long.TryParse(tranId.ToString(), out long valVal3);
-                                        if (success3)
-                                            tempLine.SetValue(standardColumnName, ByteConverter.ToByteArray(valVal3));
+                                        bool transactionIdParsed = long.TryParse(tranId.ToString(), out long transactionIdValue);
+                                        if (transactionIdParsed)
+                                            tempLine.SetValue(standardColumnName, ByteConverter.ToByteArray(transactionIdValue));
                                         break;
 
                                     default:
@@ -3303,13 +3303,13 @@ namespace DLibM
                                     tags = tags.Remove(0, tags.IndexOf('@') + 1);
 
 
-                                    string value2 = tags.Substring(0, tags.IndexOf("~" + hash + "~%")); // Gets value before ~hash~%
+                                    string tagValue = tags.Substring(0, tags.IndexOf("~" + hash + "~%")); // Gets value before ~hash~%
                                     tags = tags.Remove(0, tags.IndexOf("~" + hash + "~%") + 1 + hash.Length + 1 + 1); // Removes ~hash~%
 
                                     if (m_sqlExtTagsMap.ContainsKey(hash))
                                     {
                                         string name = m_sqlExtTagsMap[hash];
-                                        TryAddItemToDRow(tempLine, m_sqlExtTagsMap[hash], value2);
+                                        TryAddItemToDRow(tempLine, m_sqlExtTagsMap[hash], tagValue);
                                     }
                                    
                                 }
@@ -3397,7 +3397,7 @@ namespace DLibM
                 OpenFolders(job);
 
                 string fileName;
-                int firstCol;
+                int blockIndex;
                 double percentProgress, progressInfo;
                 CFDataBlock block;
                 string dataInBlock;
@@ -3438,7 +3438,7 @@ namespace DLibM
 
                             m_cf = CFUtils.OpenFile(fp, CFUtils.CFAccessMode.READ_ONLY, job.Password);
 
-                            firstCol = 0;                       
+                            blockIndex = 0;                       
                             var totalTasks = m_cf.Footer.BlocksInfos.Count;
 
                             progressInfo = 0;
@@ -3456,7 +3456,7 @@ namespace DLibM
 
                                 try
                                 {
-                                    block = m_cf.ReadDataBlock(firstCol);
+                                    block = m_cf.ReadDataBlock(blockIndex);
                                     dataInBlock = m_encoding.GetString(block.Data);
 
                                     dataBlock = ProcessDataBlock(dataInBlock);
@@ -3558,7 +3558,7 @@ namespace DLibM
                                     return;
                                 }
 
-                                firstCol++; // move to next block
+                                blockIndex++; // move to next block
                             }
                             Program.DisplayProgressInfo(totalTasks, totalTasks, 100, "Import finished!", fileName + " imported!");
                         }
@@ -3624,8 +3624,8 @@ namespace DLibM
                     //Parse int data
                     if (colInfo.Type == TypeCode.Int32)
                     {
-                        if (Int32.TryParse(value, out int valValD1))
-                            rows[pos].SetValue(standardColumnName, ByteConverter.ToByteArray(valValD1));
+                        if (Int32.TryParse(value, out int parsedInt))
+                            rows[pos].SetValue(standardColumnName, ByteConverter.ToByteArray(parsedInt));
                     }
                     else if (colInfo.Type == TypeCode.Byte)
                     {
@@ -3748,8 +3748,8 @@ namespace DLibM
 
                     // add field to Ext tags                
 
-                    var rowNo = count < 10 ? "field 0" : "field ";
-                    var tagAdded = TryAddItemToDRow(ref rowsToInsert, pos, rowNo + count, ref value);             
+                    var fieldPrefix = count < 10 ? "field 0" : "field ";
+                    var tagAdded = TryAddItemToDRow(ref rowsToInsert, pos, fieldPrefix + count, ref value);             
 
                     if (tagAdded)
                         count++;
@@ -3769,7 +3769,7 @@ namespace DLibM
             string split = "~;~";
 
             int startIndex = 0;
-            int dlIbMapIndex = 0;
+            int dLibMapIndex = 0;
             int pos = ((record - 1) % m_maxrecords);
             int count = 0;
 
@@ -3795,9 +3795,9 @@ namespace DLibM
 
                     if (m_Anonymized)    
                     {
-                        if (m_sysIndexesAnonymized.Contains(dlIbMapIndex))
+                        if (m_sysIndexesAnonymized.Contains(dLibMapIndex))
                         {
-                            if ((string)m_sysTagMap[dlIbMapIndex] == "computer")
+                            if ((string)m_sysTagMap[dLibMapIndex] == "computer")
                             {
                                 var col = GetColumnNumber("log name");
                                 if (rowsToInsert[pos].Values[col] != null)
@@ -3807,7 +3807,7 @@ namespace DLibM
                                         subStitute = true;
                                         var compCol = GetColumnNumber("monitored machine");
                                         string val = ByteConverter.ToString(rowsToInsert[pos].Values[compCol]);
-                                        TryAddItemToDRow(ref rowsToInsert, pos, (string)m_sysTagMap[dlIbMapIndex], ref val);
+                                        TryAddItemToDRow(ref rowsToInsert, pos, (string)m_sysTagMap[dLibMapIndex], ref val);
                                     }
                                 }
                             }
@@ -3815,7 +3815,7 @@ namespace DLibM
                             {
                                 if (subStitute)
                                 {
-                                    if ((string)m_sysTagMap[dlIbMapIndex] != "user sid")
+                                    if ((string)m_sysTagMap[dLibMapIndex] != "user sid")
                                     {
                                         subStitute = false;
                                     }
@@ -3826,11 +3826,11 @@ namespace DLibM
 
                     if (!subStitute)
                     {
-                        TryAddItemToDRow(ref rowsToInsert, pos, (string)m_sysTagMap[dlIbMapIndex], ref currentTag);
+                        TryAddItemToDRow(ref rowsToInsert, pos, (string)m_sysTagMap[dLibMapIndex], ref currentTag);
                     }
 
                     count++;
-                    dlIbMapIndex++;
+                    dLibMapIndex++;
 
                     // Move start forward by length of tag + 5 (6 minus 1) for ~:%tag~% (6 characters)
                     startIndex += (currentTag.Length + 5);
@@ -3989,7 +3989,7 @@ namespace DLibM
             Console.WriteLine("Started importing file replication events.");
             GFILog.GFILog.LogInfo("Started importing file replication events events.");
 
-            var num = dataBlock.Count;
+            var totalRecords = dataBlock.Count;
 
             var temp = new List<DRow>();
             int i = 0;
@@ -4017,14 +4017,14 @@ namespace DLibM
 
                 if (i % m_maxrecords == 0)
                 {
-                    FillTable(table, temp, i, num, false);
+                    FillTable(table, temp, i, totalRecords, false);
                     temp.Clear();
                 }
             }
 
             if (temp.Count > 0)
             {
-                FillTable(table, temp, i, num, false);
+                FillTable(table, temp, i, totalRecords, false);
             }
             GFILog.GFILog.LogInfo("Finished importing security events from block contained in file.");
             Console.WriteLine("Finished importing security events from block contained in file. \n");
@@ -4036,7 +4036,7 @@ namespace DLibM
             Console.WriteLine("Started importing directory events from file.");
             GFILog.GFILog.LogInfo("Started importing directory events from file.");
 
-            var num = dataBlock.Count;
+            var totalRecords = dataBlock.Count;
 
             var temp = new List<DRow>();
             int i = 0;
@@ -4064,14 +4064,14 @@ namespace DLibM
 
                 if (i % m_maxrecords == 0)
                 {
-                    FillTable(table, temp, i, num, false);
+                    FillTable(table, temp, i, totalRecords, false);
                     temp.Clear();
                 }
             }
 
             if (temp.Count > 0)
             {
-                FillTable(table, temp, i, num, false);
+                FillTable(table, temp, i, totalRecords, false);
             }
             GFILog.GFILog.LogInfo("Finished importing directory events from block contained in file.");
             Console.WriteLine("Finished importing directory events from block contained in file. \n");
@@ -4083,7 +4083,7 @@ namespace DLibM
             Console.WriteLine("Started importing custom logs.");
             GFILog.GFILog.LogInfo("Started importing custom logs.");
 
-            var num = dataBlock.Count;
+            var totalRecords = dataBlock.Count;
 
             var temp = new List<DRow>();
             int i = 0;
@@ -4112,14 +4112,14 @@ namespace DLibM
 
                 if (i % m_maxrecords == 0)
                 {
-                    FillTable(table, temp, i, num, false);
+                    FillTable(table, temp, i, totalRecords, false);
                     temp.Clear();
                 }
             }
 
             if (temp.Count > 0)
             {
-                FillTable(table, temp, i, num, false);
+                FillTable(table, temp, i, totalRecords, false);
             }
 
             GFILog.GFILog.LogInfo("Finished importing custom logs from block contained in file.");
@@ -4132,7 +4132,7 @@ namespace DLibM
             Console.WriteLine("Started importing application events from file.");
             GFILog.GFILog.LogInfo("Started importing application events from file.");
 
-            var num = dataBlock.Count;
+            var totalRecords = dataBlock.Count;
 
             var temp = new List<DRow>();
            
@@ -4160,14 +4160,14 @@ namespace DLibM
 
                 if (i % m_maxrecords == 0)
                 {
-                    FillTable(table, temp, i, num, false);
+                    FillTable(table, temp, i, totalRecords, false);
                     temp.Clear();
                 }
             }
 
             if (temp.Count > 0)
             {
-                FillTable(table, temp, i, num, false);
+                FillTable(table, temp, i, totalRecords, false);
             }
 
             GFILog.GFILog.LogInfo("Finished importing application events from block contained in file.");
@@ -4182,7 +4182,7 @@ namespace DLibM
 
             try
             {
-                var num = dataBlock.Count;
+                var totalRecords = dataBlock.Count;
 
                 var temp = new List<DRow>();
                 int i = 0;
@@ -4211,14 +4211,14 @@ namespace DLibM
 
                     if (i % m_maxrecords == 0)
                     {
-                        FillTable(table, temp, i, num, false);
+                        FillTable(table, temp, i, totalRecords, false);
                         temp.Clear();
                     }
                 }
 
                 if (temp.Count > 0)
                 {
-                    FillTable(table, temp, i, num, false);
+                    FillTable(table, temp, i, totalRecords, false);
                 }
             }
             catch (Exception e)
@@ -4235,7 +4235,7 @@ namespace DLibM
             Console.WriteLine("Started importing sql audits from file."); 
             GFILog.GFILog.LogInfo("Started importing sql audits from file.");
 
-            var num = dataBlock.Count;
+            var totalRecords = dataBlock.Count;
 
             var temp = new List<DRow>();
             int i = 0;
@@ -4261,14 +4261,14 @@ namespace DLibM
 
                 if (i % m_maxrecords == 0)
                 {
-                    FillTable(table, temp, i, num, false);
+                    FillTable(table, temp, i, totalRecords, false);
                     temp.Clear();
                 }
             }
 
             if (temp.Count > 0)
             {
-                FillTable(table, temp, i, num, false);
+                FillTable(table, temp, i, totalRecords, false);
             }
 
             GFILog.GFILog.LogInfo("Finished importing sql audits from block contained in file.");
@@ -4281,7 +4281,7 @@ namespace DLibM
             Console.WriteLine("Started importing oracle audits from file."); 
             GFILog.GFILog.LogInfo("Started importing oracle audits from file.");
 
-            var num = dataBlock.Count;
+            var totalRecords = dataBlock.Count;
 
             var temp = new List<DRow>();
             int i = 0;
@@ -4348,14 +4348,14 @@ namespace DLibM
 
                 if (i % m_maxrecords == 0)
                 {
-                    FillTable(table, temp, i, num, false);
+                    FillTable(table, temp, i, totalRecords, false);
                     temp.Clear();
                 }
             }
 
             if (temp.Count > 0)
             {
-                FillTable(table, temp, i, num, false);
+                FillTable(table, temp, i, totalRecords, false);
             }
 
             GFILog.GFILog.LogInfo("Finished importing oracle audits from block contained in file.");
@@ -4367,7 +4367,7 @@ namespace DLibM
         {
             Console.WriteLine("Started importing system events from file.");
             GFILog.GFILog.LogInfo("Started importing system events from file.");
-            var num = dataBlock.Count;
+            var totalRecords = dataBlock.Count;
 
             var temp = new List<DRow>();
             int i = 0;
@@ -4394,14 +4394,14 @@ namespace DLibM
 
                 if (i % m_maxrecords == 0)
                 {
-                    FillTable(table, temp, i, num, false);
+                    FillTable(table, temp, i, totalRecords, false);
                     temp.Clear();
                 }
             }
 
             if (temp.Count > 0)
             {
-                FillTable(table, temp, i, num, false);
+                FillTable(table, temp, i, totalRecords, false);
             }
 
             Console.WriteLine("Started importing system events from block contained in file."); 
@@ -4414,7 +4414,7 @@ namespace DLibM
             Console.WriteLine("Started importing SNMP traps from file.");
             GFILog.GFILog.LogInfo("Started importing SNMP traps from file.");
 
-            var num = dataBlock.Count;
+            var totalRecords = dataBlock.Count;
 
             var temp = new List<DRow>();
             int i = 0;
@@ -4436,14 +4436,14 @@ namespace DLibM
 
                 if (i % m_maxrecords == 0)
                 {
-                    FillTable(table, temp, i, num, false);
+                    FillTable(table, temp, i, totalRecords, false);
                     temp.Clear();
                 }
             }
 
             if (temp.Count > 0)
             {
-                FillTable(table, temp, i, num, false);
+                FillTable(table, temp, i, totalRecords, false);
             }
             GFILog.GFILog.LogInfo("Finished importing SNMP traps from block contained in file.");
             Console.WriteLine("Finished importing SNMP traps from block contained in file. \n");
@@ -4455,7 +4455,7 @@ namespace DLibM
             Console.WriteLine("Started importing syslogs from file.");
             GFILog.GFILog.LogInfo("Started importing syslogs from file.");
 
-            var num = dataBlock.Count;
+            var totalRecords = dataBlock.Count;
 
             var temp = new List<DRow>();
             int i = 0;
@@ -4477,14 +4477,14 @@ namespace DLibM
 
                 if (i % m_maxrecords == 0)
                 {
-                    FillTable(table, temp, i, num, false);
+                    FillTable(table, temp, i, totalRecords, false);
                     temp.Clear();
                 }
             }
 
             if (temp.Count > 0)
             {
-                FillTable(table, temp, i, num, false);
+                FillTable(table, temp, i, totalRecords, false);
             }
 
             GFILog.GFILog.LogInfo("Finished importing syslogs from block contained in file.");
@@ -4606,7 +4606,7 @@ namespace DLibM
                 Console.WriteLine("Started importing text logs logs from file."); 
                 GFILog.GFILog.LogInfo("Started importing text logs logs from file.");
 
-                var num = dataBlock.Count;
+                var totalRecords = dataBlock.Count;
 
                 var temp = new List<DRow>();
                 int i = 0;
@@ -4652,14 +4652,14 @@ namespace DLibM
 
                     if (i % m_maxrecords == 0)
                     {
-                        FillTable(table, temp, i, num, false);
+                        FillTable(table, temp, i, totalRecords, false);
                         temp.Clear();
                     }
                 }
 
                 if (temp.Count > 0)
                 {
-                    FillTable(table, temp, i, num, false);
+                    FillTable(table, temp, i, totalRecords, false);
                 }
 
                 GFILog.GFILog.LogInfo("Finished importing text logs logs from block contained in file.");
@@ -4677,7 +4677,7 @@ namespace DLibM
             Console.WriteLine("Started importing DNS events from file.");
             GFILog.GFILog.LogInfo("Started importing DNS events from file.");
 
-            var num = dataBlock.Count;
+            var totalRecords = dataBlock.Count;
 
             var temp = new List<DRow>();
             int i = 0;
@@ -4705,14 +4705,14 @@ namespace DLibM
 
                 if (i % m_maxrecords == 0)
                 {
-                    FillTable(table, temp, i, num, false);
+                    FillTable(table, temp, i, totalRecords, false);
                     temp.Clear();
                 }
             }
 
             if (temp.Count > 0)
             {
-                FillTable(table, temp, i, num, false);
+                FillTable(table, temp, i, totalRecords, false);
             }
             GFILog.GFILog.LogInfo("Finished importing DNS events block contained in file.");
             Console.WriteLine("Finished importing DNS events block contained in file. \n");
@@ -4732,7 +4732,7 @@ namespace DLibM
 
             const string pattern = @"~;~";
 
-            bool anonymytyCheck = false;
+            bool hasAnonFields = false;
 
             try
             {
@@ -4743,7 +4743,7 @@ namespace DLibM
 
                     if (strData[0].ToLowerInvariant().Equals("anon_fields"))
                     {
-                        anonymytyCheck = true;
+                        hasAnonFields = true;
                         if (SanitizeString(strData[1]) == "")
                             return list;
 
@@ -4759,7 +4759,7 @@ namespace DLibM
                     }
                 }
 
-                if (!anonymytyCheck)
+                if (!hasAnonFields)
                 {
                     return list; //returns the original non "Decrypted" list 
                 }
@@ -5043,11 +5043,11 @@ namespace DLibM
             var rowsReturn = Regex.Split(rowsOnly[colsData], split);
 
 
-            var onlyNonEmpty2 = from element in rowsReturn
+            var onlyNonEmpty = from element in rowsReturn
                                 where element != ""
                                 select element;
 
-            string[] retVal2 = onlyNonEmpty2.ToArray();
+            string[] retVal2 = onlyNonEmpty.ToArray();
 
             return retVal2;
         }
@@ -5141,7 +5141,7 @@ namespace DLibM
 
         #region ExportToDlib
 
-        public long GetDTableRowCont(DTable dTable, List<FilterLine> filterLines, out string currentQueryID, out int errorCode)
+        public long GetDTableRowCount(DTable dTable, List<FilterLine> filterLines, out string currentQueryID, out int errorCode)
         {
             currentQueryID = string.Empty;
             errorCode = 0;
@@ -5155,15 +5155,15 @@ namespace DLibM
                 return -1;
             }
             dTable.RunQuery(currentQueryID, true);
-            long m_ResultCount = (int)dTable.GetResultsCountForQuery(currentQueryID);
-            if (m_ResultCount < 0)
+            long resultCount = (int)dTable.GetResultsCountForQuery(currentQueryID);
+            if (resultCount < 0)
             {
-                errorCode = (int)m_ResultCount;
-                Console.Write("Run query failed: error code = {0}", m_ResultCount.ToString());
-                GFILog.GFILog.LogError("Run query failed: error code = {0}", m_ResultCount.ToString());
+                errorCode = (int)resultCount;
+                Console.Write("Run query failed: error code = {0}", resultCount.ToString());
+                GFILog.GFILog.LogError("Run query failed: error code = {0}", resultCount.ToString());
                 return -1;
             }
-            return m_ResultCount;
+            return resultCount;
         }
 
         /// <summary>
@@ -5181,11 +5181,11 @@ namespace DLibM
                 DBase database = null;
 
                 double progressInfo = 0;
-                int m_maxRecordsToInsert = 1000;
-                long m_currentRow = 0;
+                int maxRecordsToInsert = 1000;
+                long currentRow = 0;
                 int finishedTasks = 0;
                 int progressPercent = 0;
-                long m_totalRecords = 0;
+                long totalRecords = 0;
                 double insertPercent = 0;
 
                 int errorCode = 0;
@@ -5210,7 +5210,7 @@ namespace DLibM
                 }
 
                 // get query events
-                eventsCount = GetDTableRowCont(eventsTable, m_filterLines, out currentQueryID, out errorCode);
+                eventsCount = GetDTableRowCount(eventsTable, m_filterLines, out currentQueryID, out errorCode);
                 if (errorCode != 0)  // add query or run query error
                 {
                     fileStream.Close();
@@ -5218,7 +5218,7 @@ namespace DLibM
                     return errorCode;
                 }
                 // get query descriptions
-                descriptionsCount = GetDTableRowCont(descriptionsTable, null, out descriptionsQueryID, out errorCode);
+                descriptionsCount = GetDTableRowCount(descriptionsTable, null, out descriptionsQueryID, out errorCode);
                 if (errorCode != 0)  // add query or run query error
                 {
                     fileStream.Close();
@@ -5226,20 +5226,20 @@ namespace DLibM
                     return errorCode;
                 }
 
-                m_totalRecords = eventsCount + descriptionsCount;
+                totalRecords = eventsCount + descriptionsCount;
 
-                progressInfo = (double)m_totalRecords / (double)m_maxRecordsToInsert;
+                progressInfo = (double)totalRecords / (double)maxRecordsToInsert;
                 progressInfo = Math.Ceiling(progressInfo);
                 insertPercent = (double)100 / (double)progressInfo;
 
                 writeBinary = new BinaryWriter(fileStream);
                 writeBinary.Write((int)m_RWToFileVersionNo);
-                writeBinary.Write((long)m_totalRecords);
+                writeBinary.Write((long)totalRecords);
 
                 // Export descriptions
                 Console.WriteLine("Export descriptions to file: {0}", path);
                 GFILog.GFILog.LogInfo("Export descriptions to file: {0}", path);
-                errorCode = ExportDescriptions(descriptionsTable, writeBinary, isAnonymized, m_maxRecordsToInsert, (double)progressInfo, progressPercent, finishedTasks, insertPercent, m_currentRow, m_totalRecords, descriptionsCount, descriptionsQueryID);
+                errorCode = ExportDescriptions(descriptionsTable, writeBinary, isAnonymized, maxRecordsToInsert, (double)progressInfo, progressPercent, finishedTasks, insertPercent, currentRow, totalRecords, descriptionsCount, descriptionsQueryID);
                 if (errorCode != 0)
                 {
                     Console.WriteLine("Export will be rolled back due to export descriptions error.");
@@ -5252,7 +5252,7 @@ namespace DLibM
                 // Export events
                 Console.WriteLine("Export events to file: {0}", path);
                 GFILog.GFILog.LogInfo("Export events to file: {0}", path);
-                errorCode = ExportEvents(eventsTable, writeBinary, isAnonymized, m_maxRecordsToInsert, (double)progressInfo, out progressPercent, out finishedTasks, out m_currentRow, insertPercent, m_totalRecords, eventsCount, currentQueryID, descriptionsCount);
+                errorCode = ExportEvents(eventsTable, writeBinary, isAnonymized, maxRecordsToInsert, (double)progressInfo, out progressPercent, out finishedTasks, out currentRow, insertPercent, totalRecords, eventsCount, currentQueryID, descriptionsCount);
                 if (errorCode != 0)
                 {
                     Console.WriteLine("Export will be rolled back due to export events error.");
@@ -5581,10 +5581,10 @@ namespace DLibM
 
                 try
                 {
-                    MD5 m_hashMD5 = System.Security.Cryptography.MD5.Create();
+                    MD5 hashMD5 = System.Security.Cryptography.MD5.Create();
 
                     //Create MD5 - not in FIPS
-                    sw.Write("MD5=" + ByteArrayToHexString(m_hashMD5.ComputeHash(fs)) + System.Environment.NewLine);
+                    sw.Write("MD5=" + ByteArrayToHexString(hashMD5.ComputeHash(fs)) + System.Environment.NewLine);
                     fs.Seek(0, System.IO.SeekOrigin.Begin);
                 }
                 catch (Exception e)
@@ -5645,9 +5645,9 @@ namespace DLibM
                 string fileName = string.Empty;
 
                 double progressInfo = 0;
-                int m_maxRecordsToInsert = 1000;
-                long m_rowsInserted = 0;
-                long m_logSize = 0;
+                int maxRecordsToInsert = 1000;
+                long rowsInserted = 0;
+                long logSize = 0;
                 int totalDataBlocks = 0;
 
                 DBase database = m_database;
@@ -5666,7 +5666,7 @@ namespace DLibM
                 foreach (var fp in fileList)
                 {
                     counter++;
-                    m_rowsInserted = 0;
+                    rowsInserted = 0;
                     fileName = Path.GetFileName(fp);
                     Console.WriteLine("Processing file {0} out of {1}", counter, fileList.Count);
                     Console.WriteLine("Processing file: {0}", fileName);
@@ -5678,7 +5678,7 @@ namespace DLibM
                     }
 
                     BinaryReader readBinary = new BinaryReader(fileStream);
-                    var generators = new List<DRow>();
+                    var rowsToInsert = new List<DRow>();
 
                     int streamFileFormatVersion = readBinary.ReadInt32();
 
@@ -5692,9 +5692,9 @@ namespace DLibM
                     }
                     Console.WriteLine("Version is: {0}", streamFileFormatVersion.ToString());
 
-                    m_logSize = readBinary.ReadInt64();
+                    logSize = readBinary.ReadInt64();
 
-                    progressInfo = (double)m_logSize / (double)m_maxRecordsToInsert;
+                    progressInfo = (double)logSize / (double)maxRecordsToInsert;
                     progressInfo = Math.Ceiling(progressInfo);
                     var increment = (double)100 / (double)progressInfo;
 
@@ -5703,7 +5703,7 @@ namespace DLibM
 
                     long totalFileSize = readBinary.BaseStream.Length;
 
-                    while (readBinary.BaseStream.Position < totalFileSize && m_logSize > m_rowsInserted)
+                    while (readBinary.BaseStream.Position < totalFileSize && logSize > rowsInserted)
                     {
                         totalDataBlocks++;
                         progressPercentInfo += increment;
@@ -5740,7 +5740,7 @@ namespace DLibM
                         {
                             if (filterEvaluator.IsMatch(line))
                             {
-                                m_rowsInserted += 1;
+                                rowsInserted += 1;
                                 if (tableName == m_descriptionsTableName)
                                 {
                                     row = table.NewRow(); // Fixing issue with unspecified PseudoRow column
@@ -5752,36 +5752,36 @@ namespace DLibM
 
                                 row.FromDataRow(line, MainTableInfo, table);
 
-                                generators.Add(row);
+                                rowsToInsert.Add(row);
 
-                                if (m_rowsInserted % m_maxRecordsToInsert == 0)
+                                if (rowsInserted % maxRecordsToInsert == 0)
                                 {
                                     var progInf = (int)progressInfo;
                                     var progInf2 = Math.Min((int)progressInfo, totalDataBlocks);
                                     var progInf3 = (int)progressPercentInfo;
-                                    var progInfo4 = "Insert " + generators.Count + " rows in " + tableName.ToString() + " table !";
+                                    var progInfo4 = "Insert " + rowsToInsert.Count + " rows in " + tableName.ToString() + " table !";
                                     var progInf5 = "Processing file " + counter + " out of " + fileList.Count;
                                     Program.DisplayProgressInfo(progInf, progInf2, progInf3, progInfo4, progInf5);
-                                    FillTable(table, generators, m_rowsInserted);
-                                    generators.Clear();
-                                    generators = new List<DRow>();
+                                    FillTable(table, rowsToInsert, rowsInserted);
+                                    rowsToInsert.Clear();
+                                    rowsToInsert = new List<DRow>();
                                 }
                             }
                         }
 
-                        if (generators.Count > 0)
+                        if (rowsToInsert.Count > 0)
                         {
                             var progInf = (int)progressInfo;
                             var progInf2 = Math.Min((int)progressInfo, totalDataBlocks);
                             var progInf3 = (int)progressPercentInfo;
-                            var progInfo4 = "Insert " + generators.Count + " rows in " + tableName.ToString() + " table !";
+                            var progInfo4 = "Insert " + rowsToInsert.Count + " rows in " + tableName.ToString() + " table !";
                             var progInf5 = "Processing file " + counter + " out of " + fileList.Count;
                             Program.DisplayProgressInfo(progInf, progInf2, progInf3, progInfo4, progInf5);
-                            FillTable(table, generators, m_rowsInserted);
+                            FillTable(table, rowsToInsert, rowsInserted);
                         }
 
-                        generators.Clear();
-                        generators = new List<DRow>();
+                        rowsToInsert.Clear();
+                        rowsToInsert = new List<DRow>();
 
                         compressed = null;
 
