@@ -223,9 +223,7 @@ namespace DLibM
 
         private static DBase GetDatabase()
         {
-            DBase db = GetDLibDb();
-
-            return db;
+            return GetDLibDb();
         }
 
         private static DBase GetDLibDb()
@@ -293,7 +291,6 @@ namespace DLibM
         /// <param name="anon"></param>
         public void ImportFromSql(bool anon, string anonpass1, string anonpass2, List<string> logsToImport, List<FilterLine> filterLines)
         {
-            #region nonblank
             try
             {
                 m_filterLines = filterLines;
@@ -408,7 +405,6 @@ namespace DLibM
                 GFILog.GFILog.LogException(e);
                 Console.WriteLine("Import failed, please see logs for details!");
             }
-            #endregion
 
             return;
         }
@@ -936,17 +932,17 @@ namespace DLibM
                     {
 
                         case "session id":
-                            rowsToInsert[((record - 1) % m_maxrecords)].SetValue(m_w3CMap[hash], ByteConverter.ToByteArray(Int64.Parse(value)));
+                            rowsToInsert[pos].SetValue(m_w3CMap[hash], ByteConverter.ToByteArray(Int64.Parse(value)));
                             break;
                         case "event id":
-                            rowsToInsert[((record - 1) % m_maxrecords)].SetValue(m_w3CMap[hash], ByteConverter.ToByteArray(Int32.Parse(value)));
+                            rowsToInsert[pos].SetValue(m_w3CMap[hash], ByteConverter.ToByteArray(Int32.Parse(value)));
                             break;
                         case "gmt time":
                             var datetimeValue = DateTime.Parse(value);
 
                             var time = new DateTime(1980, 1, 1, datetimeValue.Hour, datetimeValue.Minute, datetimeValue.Second);
-                            rowsToInsert[((record - 1) % m_maxrecords)].SetValue("date", ByteConverter.ToByteArray(datetimeValue.Date));
-                            rowsToInsert[((record - 1) % m_maxrecords)].SetValue("time", ByteConverter.ToByteArray(time));
+                            rowsToInsert[pos].SetValue("date", ByteConverter.ToByteArray(datetimeValue.Date));
+                            rowsToInsert[pos].SetValue("time", ByteConverter.ToByteArray(time));
                             break;
                         default:
                             TryAddItemToDRow(ref rowsToInsert, pos, m_w3CMap[hash], ref value);
@@ -1654,7 +1650,7 @@ namespace DLibM
                                 }
                             }
                           
-                            temp[pos].SetValue("action", ByteConverter.ToByteArray(actionString.ToString()));
+                            temp[pos].SetValue("action", ByteConverter.ToByteArray(actionString));
 
                             ProcessStandardColumnsFromList(ref temp, ref myList, table, pos, false);
                                    
@@ -1748,7 +1744,7 @@ namespace DLibM
                         temp.Add(CreateEventRow());
 
                      
-                        temp[((i - 1) % m_maxrecords)].SetValue("log format", ByteConverter.ToByteArray("snmp"));
+                        temp[pos].SetValue("log format", ByteConverter.ToByteArray("snmp"));
 
                         ProccessStandardColumns(ref temp, ref reader, pos, coll, table);
 
@@ -2517,8 +2513,7 @@ namespace DLibM
                                     tempLine.SetValue(standardColumnName, ByteConverter.ToByteArray((int)ByteConverter.ToByte(valToMove)));
                                     break;
                                 case "isadmin":
-                                    string isAdminText = string.Empty;
-                                    isAdminText = ByteConverter.ToString(valToMove);
+                                    string isAdminText = ByteConverter.ToString(valToMove);
 
                                     if (isAdminText == "" || isAdminText == "0")
                                     {
@@ -2539,9 +2534,7 @@ namespace DLibM
                                     {
                                         if (m_evtFieldsAnonymized.Contains(standardColumnName))
                                         {
-                                            string decryptedValue = string.Empty;
-
-                                            decryptedValue = ByteConverter.ToString(valToMove);
+                                            string decryptedValue = ByteConverter.ToString(valToMove);
 
                                             decryptedValue = EncryptionApi.DecryptStringForAnon(decryptedValue);
 
@@ -2676,7 +2669,7 @@ namespace DLibM
             long rowCount = tableOut.RowCount;
 
             // In portions defined by maxrows we need to write the rows
-            for (var startRow = (long)0; startRow < rowCount; startRow += m_maxrecords)
+            for (long startRow = 0; startRow < rowCount; startRow += m_maxrecords)
             {
                 List<DLib.DRow> rows = tableOut.GetRows(startRow, (startRow + m_maxrecords - 1));
                 temp = Utils.CreateNRows(rows.Count, tableIn, tableIn.Info, tableIn.NumFixedCols);
@@ -2720,8 +2713,7 @@ namespace DLibM
                                 tempLine.SetValue(standardColumnName, ByteConverter.ToByteArray((int)ByteConverter.ToByte(valToMove)));
                                 break;
                             case "isadmin":
-                                string isAdminText = string.Empty;
-                                isAdminText = ByteConverter.ToString(valToMove);
+                                string isAdminText = ByteConverter.ToString(valToMove);
 
                                 if (isAdminText == "" || isAdminText == "0")
                                 {
@@ -2828,8 +2820,7 @@ namespace DLibM
                                     tempLine.SetValue(standardColumnName, ByteConverter.ToByteArray((int)ByteConverter.ToByte(valToMove)));
                                     break;
                                 case "isadmin":
-                                    string isAdminText = string.Empty;
-                                    isAdminText = ByteConverter.ToString(valToMove);
+                                    string isAdminText = ByteConverter.ToString(valToMove);
 
                                     if (isAdminText == "" || isAdminText == "0")
                                     {
@@ -2919,8 +2910,7 @@ namespace DLibM
                                 tempLine.SetValue(standardColumnName, ByteConverter.ToByteArray((int)ByteConverter.ToByte(valToMove)));
                                 break;
                             case "isadmin":
-                                string isAdminText = string.Empty;
-                                isAdminText = ByteConverter.ToString(valToMove);
+                                string isAdminText = ByteConverter.ToString(valToMove);
 
                                 if (isAdminText == "" || isAdminText == "0")
                                 {
@@ -3025,8 +3015,7 @@ namespace DLibM
                                     break;
 
                                 case "isadmin":
-                                    string isAdminText = string.Empty;
-                                    isAdminText = ByteConverter.ToString(valToMove);
+                                    string isAdminText = ByteConverter.ToString(valToMove);
 
                                     if (isAdminText == "" || isAdminText == "0")
                                     {
@@ -3086,9 +3075,7 @@ namespace DLibM
                                     {
                                         if (m_oracleFieldsAnonymized.Contains(standardColumnName))
                                         {
-                                            string decryptedValue = string.Empty;
-
-                                            decryptedValue = ByteConverter.ToString(valToMove);
+                                            string decryptedValue = ByteConverter.ToString(valToMove);
 
                                             decryptedValue = EncryptionApi.DecryptStringForAnon(decryptedValue);
 
@@ -3225,8 +3212,7 @@ namespace DLibM
                                         tempLine.SetValue(m_sqlLegacyNameMap[nameOfColumn], valToMove);
                                         break;
                                     case "isadmin":
-                                        string isAdminText = string.Empty;
-                                        isAdminText = ByteConverter.ToString(valToMove);
+                                        string isAdminText = ByteConverter.ToString(valToMove);
 
                                         if (isAdminText == "" || isAdminText == "0")
                                         {
@@ -3633,7 +3619,7 @@ namespace DLibM
                         {
                             if (standardColumnName == "isadmin")
                             {
-                                if (value.ToString() == "0" || value.ToString() == "")
+                                if (value == "0" || value == "")
                                 {
                                     value = "0";
                                 }
@@ -3643,11 +3629,11 @@ namespace DLibM
                                 }
                             }
 
-                            if (value.ToString() == "")
+                            if (value == "")
                                 value = "0";
 
                             byte tmpValue;
-                            bool parseSuccess = byte.TryParse(value.ToString(), out tmpValue);
+                            bool parseSuccess = byte.TryParse(value, out tmpValue);
                             if (parseSuccess)
                                 rows[pos].SetValue(standardColumnName, ByteConverter.ToByteArray(tmpValue));
                         }
@@ -3881,10 +3867,10 @@ namespace DLibM
                         switch (m_w3CMapForFiles[hash])
                         {
                             case "session id":
-                                rowsToInsert[((record - 1) % m_maxrecords)].SetValue(m_w3CMapForFiles[hash], ByteConverter.ToByteArray(Int64.Parse(value)));
+                                rowsToInsert[pos].SetValue(m_w3CMapForFiles[hash], ByteConverter.ToByteArray(Int64.Parse(value)));
                                 break;
                             case "event id":
-                                rowsToInsert[((record - 1) % m_maxrecords)].SetValue(m_w3CMapForFiles[hash], ByteConverter.ToByteArray(Int32.Parse(value)));
+                                rowsToInsert[pos].SetValue(m_w3CMapForFiles[hash], ByteConverter.ToByteArray(Int32.Parse(value)));
                                 break;                          
                             case "gmt time":
                                 var datetimeValue = DateTime.Parse(value);
@@ -3894,8 +3880,8 @@ namespace DLibM
                                 datetimeValue = datetimeValue + timeSpan; //adding timezone time to utc time so we can get a proper time.
 
                                 var time = new DateTime(1980, 1, 1, datetimeValue.Hour, datetimeValue.Minute, datetimeValue.Second);
-                                rowsToInsert[((record - 1) % m_maxrecords)].SetValue("date", ByteConverter.ToByteArray(datetimeValue.Date));
-                                rowsToInsert[((record - 1) % m_maxrecords)].SetValue("time", ByteConverter.ToByteArray(time));
+                                rowsToInsert[pos].SetValue("date", ByteConverter.ToByteArray(datetimeValue.Date));
+                                rowsToInsert[pos].SetValue("time", ByteConverter.ToByteArray(time));
                                 break;
                             default:
                                 TryAddItemToDRow(ref rowsToInsert, pos, m_w3CMapForFiles[hash], ref value);
@@ -4340,7 +4326,7 @@ namespace DLibM
                     }
                 }
 
-                temp[pos].SetValue("action", ByteConverter.ToByteArray(extraString.ToString()));
+                temp[pos].SetValue("action", ByteConverter.ToByteArray(extraString));
 
                
                 ProcessStandardColumnsFromList(ref temp, ref myList, table, pos, false);
@@ -4430,7 +4416,7 @@ namespace DLibM
 
                 temp.Add(CreateEventRow());
 
-                temp[((i - 1) % m_maxrecords)].SetValue("log format", ByteConverter.ToByteArray("snmp"));
+                temp[pos].SetValue("log format", ByteConverter.ToByteArray("snmp"));
 
                 ProcessStandardColumnsFromList(ref temp, ref myList, table, pos, false);
 
@@ -4471,7 +4457,7 @@ namespace DLibM
 
                 temp.Add(CreateEventRow());
 
-                temp[((i - 1) % m_maxrecords)].SetValue("log format", ByteConverter.ToByteArray("syslog"));
+                temp[pos].SetValue("log format", ByteConverter.ToByteArray("syslog"));
 
                 ProcessStandardColumnsFromList(ref temp, ref myList, table, pos, false);
 
@@ -5047,9 +5033,7 @@ namespace DLibM
                                 where element != ""
                                 select element;
 
-            string[] retVal2 = onlyNonEmpty.ToArray();
-
-            return retVal2;
+            return onlyNonEmpty.ToArray();
         }
 
         // Splits a row on the separator, values in quotes may hold escaped quotes and separators
@@ -5131,9 +5115,7 @@ namespace DLibM
 
         private static LogTableInfo GetTableInfo(string tableName)
         {
-            LogTableInfo retVal;
-            retVal = DbStructureInfo.GetLogTableInfoByName(tableName);
-            return retVal;
+            return DbStructureInfo.GetLogTableInfoByName(tableName);
         }
 
 
@@ -5230,16 +5212,16 @@ namespace DLibM
 
                 progressInfo = (double)totalRecords / (double)maxRecordsToInsert;
                 progressInfo = Math.Ceiling(progressInfo);
-                insertPercent = (double)100 / (double)progressInfo;
+                insertPercent = 100 / progressInfo;
 
                 writeBinary = new BinaryWriter(fileStream);
-                writeBinary.Write((int)m_RWToFileVersionNo);
-                writeBinary.Write((long)totalRecords);
+                writeBinary.Write(m_RWToFileVersionNo);
+                writeBinary.Write(totalRecords);
 
                 // Export descriptions
                 Console.WriteLine("Export descriptions to file: {0}", path);
                 GFILog.GFILog.LogInfo("Export descriptions to file: {0}", path);
-                errorCode = ExportDescriptions(descriptionsTable, writeBinary, isAnonymized, maxRecordsToInsert, (double)progressInfo, progressPercent, finishedTasks, insertPercent, currentRow, totalRecords, descriptionsCount, descriptionsQueryID);
+                errorCode = ExportDescriptions(descriptionsTable, writeBinary, isAnonymized, maxRecordsToInsert, progressInfo, progressPercent, finishedTasks, insertPercent, currentRow, totalRecords, descriptionsCount, descriptionsQueryID);
                 if (errorCode != 0)
                 {
                     Console.WriteLine("Export will be rolled back due to export descriptions error.");
@@ -5252,7 +5234,7 @@ namespace DLibM
                 // Export events
                 Console.WriteLine("Export events to file: {0}", path);
                 GFILog.GFILog.LogInfo("Export events to file: {0}", path);
-                errorCode = ExportEvents(eventsTable, writeBinary, isAnonymized, maxRecordsToInsert, (double)progressInfo, out progressPercent, out finishedTasks, out currentRow, insertPercent, totalRecords, eventsCount, currentQueryID, descriptionsCount);
+                errorCode = ExportEvents(eventsTable, writeBinary, isAnonymized, maxRecordsToInsert, progressInfo, out progressPercent, out finishedTasks, out currentRow, insertPercent, totalRecords, eventsCount, currentQueryID, descriptionsCount);
                 if (errorCode != 0)
                 {
                     Console.WriteLine("Export will be rolled back due to export events error.");
@@ -5319,7 +5301,7 @@ namespace DLibM
             long startRow = 0;
             long endRow = 0;
             finishedTasks = 0;
-            currentRow = finishedTasks;
+            currentRow = 0;
             progressPercent = (int)Math.Ceiling(insertPercent);
 
             int copyProgressPercent = progressPercent;
@@ -5696,10 +5678,9 @@ namespace DLibM
 
                     progressInfo = (double)logSize / (double)maxRecordsToInsert;
                     progressInfo = Math.Ceiling(progressInfo);
-                    var increment = (double)100 / (double)progressInfo;
+                    var increment = 100 / progressInfo;
 
-                    double copyProgressPercent = increment;
-                    double progressPercentInfo = copyProgressPercent;
+                    double progressPercentInfo = increment;
 
                     long totalFileSize = readBinary.BaseStream.Length;
 
@@ -5717,9 +5698,9 @@ namespace DLibM
                         {
                             table = descriptionsTable;
                         }
-                        DTableInfo MainTableInfo = table.Info;
-                        GFILog.GFILog.LogInfo("Table name is: {0}", tableName.ToString());
-                        Console.WriteLine("Table name is: {0}", tableName.ToString());
+                        DTableInfo tableInfo = table.Info;
+                        GFILog.GFILog.LogInfo("Table name is: {0}", tableName);
+                        Console.WriteLine("Table name is: {0}", tableName);
 
                         // Read the compressed binary data
                         int length = readBinary.ReadInt32();
@@ -5750,18 +5731,14 @@ namespace DLibM
                                     row = CreateEventRow();
                                 }
 
-                                row.FromDataRow(line, MainTableInfo, table);
+                                row.FromDataRow(line, tableInfo, table);
 
                                 rowsToInsert.Add(row);
 
                                 if (rowsInserted % maxRecordsToInsert == 0)
                                 {
-                                    var progInf = (int)progressInfo;
-                                    var progInf2 = Math.Min((int)progressInfo, totalDataBlocks);
-                                    var progInf3 = (int)progressPercentInfo;
-                                    var progInfo4 = "Insert " + rowsToInsert.Count + " rows in " + tableName.ToString() + " table !";
-                                    var progInf5 = "Processing file " + counter + " out of " + fileList.Count;
-                                    Program.DisplayProgressInfo(progInf, progInf2, progInf3, progInfo4, progInf5);
+                                    Program.DisplayProgressInfo((int)progressInfo, Math.Min((int)progressInfo, totalDataBlocks), (int)progressPercentInfo,
+                                        "Insert " + rowsToInsert.Count + " rows in " + tableName + " table !", "Processing file " + counter + " out of " + fileList.Count);
                                     FillTable(table, rowsToInsert, rowsInserted);
                                     rowsToInsert.Clear();
                                     rowsToInsert = new List<DRow>();
@@ -5771,12 +5748,8 @@ namespace DLibM
 
                         if (rowsToInsert.Count > 0)
                         {
-                            var progInf = (int)progressInfo;
-                            var progInf2 = Math.Min((int)progressInfo, totalDataBlocks);
-                            var progInf3 = (int)progressPercentInfo;
-                            var progInfo4 = "Insert " + rowsToInsert.Count + " rows in " + tableName.ToString() + " table !";
-                            var progInf5 = "Processing file " + counter + " out of " + fileList.Count;
-                            Program.DisplayProgressInfo(progInf, progInf2, progInf3, progInfo4, progInf5);
+                            Program.DisplayProgressInfo((int)progressInfo, Math.Min((int)progressInfo, totalDataBlocks), (int)progressPercentInfo,
+                                "Insert " + rowsToInsert.Count + " rows in " + tableName + " table !", "Processing file " + counter + " out of " + fileList.Count);
                             FillTable(table, rowsToInsert, rowsInserted);
                         }
 
