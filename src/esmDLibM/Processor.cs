@@ -498,7 +498,6 @@ namespace DLibM
         private static void FillTable(DTable table, List<DRow> rowsToProcess, bool isDescription)
         {
             var rowsToInsert = new List<DRow>();
-            DTableInfo tableInfo = table.Info;
             DataRow unfilteredRow;
             FilterEvaluator filterEvaluator = new FilterEvaluator(table);
             filterEvaluator.Initialize(m_filterLines);
@@ -839,7 +838,6 @@ namespace DLibM
                             if (!string.IsNullOrEmpty(value.ToString()))
                             {
                                 var tempDate = (DateTime)value;
-                                var subType = colInfo.SubType;
 
                                 rows[pos].SetValue(m_nameMap[column.ColumnName], tempDate);
                             }
@@ -862,7 +860,6 @@ namespace DLibM
         {
             string rawSystemTags = (string)reader["SYS_TAGS"];
             string currentTag = string.Empty;
-            int count = 0;
             int pos = ((record - 1) % m_maxrecords);
             int startIndex = 0;
             int dLibMapIndex = 0;
@@ -873,7 +870,6 @@ namespace DLibM
                 currentTag = rawSystemTags.Substring(startIndex, rawSystemTags.IndexOf('~', startIndex) - startIndex);
                
                 TryAddItemToDRow(ref rowsToInsert, pos, (string)m_sysTagMap[dLibMapIndex], ref currentTag);               
-                count++;
                 dLibMapIndex++;
 
                 // Move start forward by length of tag + 5 (6 minus 1) for ~:%tag~% (6 characters)
@@ -975,7 +971,6 @@ namespace DLibM
 
                     if (m_Anonymized) 
                     {
-                        var anonList = new List<List<string>>();
                         while (reader.Read())
                         {
                             var myList = new List<string>();
@@ -1078,7 +1073,6 @@ namespace DLibM
                     SqlDataReader reader = reading.ExecuteReader();
                     if (m_Anonymized) 
                     {
-                        var anonlist = new List<List<string>>();
                         while (reader.Read())
                         {                       
                             var myList = new List<string>();
@@ -1181,7 +1175,6 @@ namespace DLibM
 
                     if (m_Anonymized)
                     {
-                        var anonlist = new List<List<string>>();
                         while (reader.Read())
                         {                        
                             var myList = new List<string>();                       
@@ -1284,7 +1277,6 @@ namespace DLibM
 
                     if (m_Anonymized) 
                     {
-                        var anonlist = new List<List<string>>();
                         while (reader.Read())
                         {                      
                             var myList = new List<string>();                    
@@ -1388,7 +1380,6 @@ namespace DLibM
 
                     if (m_Anonymized) 
                     {
-                        var anonlist = new List<List<string>>();
                         while (reader.Read())
                         {                        
                             var myList = new List<string>();
@@ -1492,7 +1483,6 @@ namespace DLibM
 
                     if (m_Anonymized) 
                     {
-                        var anonlist = new List<List<string>>();
                         while (reader.Read())
                         {
                             var myList = new List<string>();
@@ -1602,7 +1592,6 @@ namespace DLibM
                     SqlDataReader reader = reading.ExecuteReader();
                     if (m_Anonymized) 
                     {
-                        var anonList = new List<List<string>>();
                         while (reader.Read())
                         {                        
                             var myList = new List<string>();
@@ -1799,7 +1788,6 @@ namespace DLibM
 
                     if (m_Anonymized) 
                     {
-                        var anonlist = new List<List<string>>();
                         while (reader.Read())
                         {
                             var myList = new List<string>();
@@ -1956,7 +1944,6 @@ namespace DLibM
                     SqlDataReader reader = reading.ExecuteReader();
                     if (m_Anonymized) 
                     {
-                        var anonList = new List<List<string>>();
                         while (reader.Read())
                         {
                             var myList = new List<string>();
@@ -2047,7 +2034,6 @@ namespace DLibM
                 var rowFields = new List<string>();
 
                 string[] strData = new string[2];
-                var convertList = string.Empty;
                 var w3cId = string.Empty;
                 const string pattern = @"~;~";
 
@@ -2786,7 +2772,6 @@ namespace DLibM
 
                                 if (w3CMapper.ContainsKey(hash))
                                 {
-                                    string name = w3CMapper[hash];
                                     TryAddItemToDRow(tempLine, w3CMapper[hash], value);
                                 }
                             }
@@ -3294,7 +3279,6 @@ namespace DLibM
 
                                     if (m_sqlExtTagsMap.ContainsKey(hash))
                                     {
-                                        string name = m_sqlExtTagsMap[hash];
                                         TryAddItemToDRow(tempLine, m_sqlExtTagsMap[hash], tagValue);
                                     }
                                    
@@ -3391,7 +3375,6 @@ namespace DLibM
 
                 if (job.JobType == JobType.Import)
                 {
-                    DTableInfo evtTableInfo = m_tableEvents.Info;
 
                     if (job.DecryptAnonymizedData)
                     {
@@ -3664,10 +3647,6 @@ namespace DLibM
                                 tempDate = new DateTime(dateValues[0], dateValues[1], dateValues[2], dateValues[3], dateValues[4], dateValues[5], dateValues[6]);
                             }
 
-                            if (fixUTCTime)
-                            {
-                                var subType = colInfo.SubType;
-                            }
                             rows[pos].SetValue(colInfo.Name, tempDate);
                         }
                     }
@@ -3728,7 +3707,6 @@ namespace DLibM
 
                     if (logName == "sql_server_audit" && m_sqlExtTagsMap.ContainsKey(hash))
                     {
-                        var hashValue = m_sqlExtTagsMap[hash];
                         TryAddItemToDRow(ref rowsToInsert, pos, m_sqlExtTagsMap[hash], ref value);                                        
                     }
 
@@ -3757,7 +3735,6 @@ namespace DLibM
             int startIndex = 0;
             int dLibMapIndex = 0;
             int pos = ((record - 1) % m_maxrecords);
-            int count = 0;
 
             bool subStitute = false;
 
@@ -3815,7 +3792,6 @@ namespace DLibM
                         TryAddItemToDRow(ref rowsToInsert, pos, (string)m_sysTagMap[dLibMapIndex], ref currentTag);
                     }
 
-                    count++;
                     dLibMapIndex++;
 
                     // Move start forward by length of tag + 5 (6 minus 1) for ~:%tag~% (6 characters)
@@ -4481,8 +4457,6 @@ namespace DLibM
         {
             string[] strData = new string[2];
 
-            string variable = string.Empty;
-
             string w3CId = string.Empty;
             const string pattern = @"~;~";
 
@@ -4539,7 +4513,6 @@ namespace DLibM
         {
             string[] strData = new string[2];
 
-            var variable = string.Empty;
             var name = string.Empty;
 
             var id = string.Empty;
@@ -4714,7 +4687,6 @@ namespace DLibM
 
             string columnStr = string.Empty;
             string valueStr = string.Empty;
-            string value = string.Empty;
 
             const string pattern = @"~;~";
 
