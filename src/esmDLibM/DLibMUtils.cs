@@ -436,7 +436,6 @@ namespace DLibM
             }
             
             //Fill dynamic cols
-            int anonymizableCounter = 0;
             for (int rowId = 0; rowId < nRows; rowId++)
             {
                 string colName;
@@ -448,7 +447,6 @@ namespace DLibM
 
                     insertCollection[rowId].SetValue(colName, col.Value);
                 }
-                anonymizableCounter += sourceRows[rowId].DynValues.Count;
             }
 
             if (!destinationTable.Insert(insertCollection))
@@ -702,7 +700,6 @@ namespace DLibM
                     }
 
                     //fill dynamic
-                    int anonymizableCounter = 0;
                     for (int rowId = 0; rowId < nRows; rowId++)
                     {
                         if (rowId > 0)
@@ -719,8 +716,6 @@ namespace DLibM
                             
                             insertCollection[rowId].SafeSetValue(colName, col.Value, sourceTableInfo.GetColumnType(sourceTableInfo.GetColNoByName(colName)));
                         }
-
-                        anonymizableCounter += sourceRows[rowId].DynValues.Count;
                     }
 
                     for (int rowId = 0; rowId < nRows; rowId++)
